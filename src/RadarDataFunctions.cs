@@ -1,0 +1,257 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows;
+
+namespace ViewR {
+    internal class RadarDataFunctions {
+        /// <summary>
+        /// For each channel, stores the mean zero-level sample over the first traces. The readings
+        /// are appended to zeroLevelList in channel order.
+        /// </summary>
+        public static void FindZeroLevelsForSwath(Swath _swath, int numberOfTracesToAnalyze)
+        {
+            // If the swath has no traces, this becomes zero and the division below throws.
+            int numberOfTraces = Math.Min(numberOfTracesToAnalyze, _swath.numberOfTraces);
+
+            long[] trace = new long[_swath.samples];
+            
+
+            for (int i = 0; i < _swath.numberOfProfiles; i++) {
+                BinaryReader reader = new BinaryReader(File.Open(_swath.binaryFilePaths.ElementAt(i), FileMode.Open));
+
+                reader.BaseStream.Seek(0, SeekOrigin.Begin);
+
+                int sample = 0,
+                    zeroLevelSum = 0;
+
+                for (int j = 0; j < numberOfTraces; j++) {
+                    for (int s = 0; s < _swath.samples; s++) {
+
+                        switch (_swath.bitMode) {
+                            case 16:
+                                sample = reader.ReadInt16();
+                                break;
+                            case 32:
+                                // 32-bit samples are divided by 65536 to bring them to the 16-bit
+                                // range. Other bit modes reuse the last sample value.
+                                sample = (int) reader.ReadInt32() / 65536;
+                                break;
+                            default:
+                                break;
+                        }
+
+                        trace[s] = sample;
+                    }
+
+                    zeroLevelSum += FindZeroLevelForTrace(trace, _swath.antenneaFreqency, _swath.sampleFrequency);
+                }
+
+                _swath.zeroLevelList.Add(zeroLevelSum / numberOfTraces);
+
+                reader.Close();
+                reader.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Returns the index of the first negative sample that is a strict local minimum within a
+        /// window of about half an antenna period and is larger than a quarter of the average peak.
+        /// Returns 0 if no such sample is found.
+        /// </summary>
+        private static int FindZeroLevelForTrace(long[] _trace, int _antenneaFreq, int _sampleFrequency)
+        {
+            int zeroStart = 0;
+
+            if (_antenneaFreq == 0) {
+                // A frequency of 0 falls back to 400, which also avoids a division by zero in the
+                // filter length.
+                _antenneaFreq = 400;
+            }
+
+            if (_trace.Length != 0) {
+                long max = _trace.Max();
+                long min = Math.Abs(_trace.Min());
+
+                long threshold = (max + min) / 2;
+                threshold = threshold / 4;
+
+                // The window length is half a period in samples, forced to an odd number so there
+                // is a middle element. For example, 400 and 20000 give 50/2 = 25.
+                int filterLength = (int) (1f / _antenneaFreq / (1d / _sampleFrequency)) / 2;
+
+                if (filterLength % 2 == 0)
+                    filterLength++;
+
+                int filterOffset = (filterLength - 1) / 2;
+
+                LinkedList<float> laten = new LinkedList<float>();
+
+                // The window holds samples i-offset through i+offset, and it is slid forward at
+                // the end of each step.
+                for (int i = 0; i < filterLength; i++) {
+                    laten.AddLast(_trace[i]);
+                }
+
+                int localMinimumsFound = 0;
+
+                for (int i = filterOffset; i < _trace.Length - filterOffset - 1; i++) {
+                    int middleIndex = filterOffset;
+                    bool localMinMum = false;
+                    if (_trace[i] < 0) {
+
+                        for (int j = 0; j < filterLength; j++) {
+                            if (j != middleIndex) {
+                                if (laten.ElementAt(middleIndex) < laten.ElementAt(j)) {
+                                    localMinMum = true;
+                                }
+                                else {
+                                    localMinMum = false;
+                                    break;
+                                }
+                            }
+                        }
+                        if (localMinMum) {
+                            localMinimumsFound++;
+                        }
+
+                        if (localMinMum && Math.Abs(_trace[i]) > threshold) {
+                            zeroStart = i;
+                            break;
+                        }
+                    }
+                    laten.RemoveFirst();
+                    laten.AddLast(_trace[i + filterOffset + 1]);
+                }
+            }
+
+            return zeroStart;
+        }
+
+        /// <summary>
+        /// Builds a depth gain curve from a moving average of |avgTrace| over the following 4
+        /// half-periods. Each gain is 2500 divided by that average, and the average is floored at
+        /// 1.
+        /// </summary>
+        public static double[] CalculateGainArrayForAvgTrae(Swath _swath, double[] _avgTrace, int _samples)
+        {
+            double[] gainArray = new double[_samples];
+            int lastSampleBelowZeroLevel = 0;
+
+            double[] tempGainArray = new double[_samples];
+
+            float x = (1 / (float) _swath.antenneaFreqency);
+
+            // A zero antenna frequency would give an infinite period, so it is replaced with
+            // 3/1350.
+            if (_swath.antenneaFreqency == 0)
+                x = (3.0f / 1350);
+
+            int antennaHalfPeriod = (int) (x / (1 / (double) _swath.sampleFrequency));
+
+            double threshold = 32768;
+
+            int halfAntennaOffset = antennaHalfPeriod * 4;
+            int offsetCounter = 0;
+
+            double totalSum = 0;
+
+            for (int j = (_samples) - 1; j >= lastSampleBelowZeroLevel; j--) {
+                if (offsetCounter >= halfAntennaOffset) {
+                    totalSum -= Math.Abs(_avgTrace[j + halfAntennaOffset]);
+                    offsetCounter--;
+                }
+
+                totalSum += Math.Abs(_avgTrace[j]);
+                offsetCounter++;
+
+                tempGainArray[j] = Math.Max(1, totalSum / halfAntennaOffset);
+            }
+
+            // The last window length of samples has an incomplete window, so each is given the
+            // value at the start of that tail.
+            for (int j = (_samples) - halfAntennaOffset; j < (_samples); j++) {
+                tempGainArray[j] = tempGainArray[(_samples) - halfAntennaOffset];
+            }
+
+            if (tempGainArray.Length != 0) {
+
+                double _maxTraceValue = tempGainArray[lastSampleBelowZeroLevel];
+                double targetRange = 2500 / threshold;
+                for (int i = 0; i < _samples; i++) {
+                    if (i >= lastSampleBelowZeroLevel) {            // start at zero level
+                        if (i - lastSampleBelowZeroLevel < tempGainArray.Length) {
+                            _maxTraceValue = tempGainArray[i];
+                        }
+
+                        double correctionValue;
+                        if (_maxTraceValue > 0) {
+                            correctionValue = threshold / _maxTraceValue;
+                        }
+                        else {
+                            correctionValue = threshold / 1;
+                        }
+
+
+                        gainArray[i] = correctionValue * targetRange;
+                    }
+                }
+            }
+
+            return gainArray;
+        }
+
+        /// <summary>
+        /// Converts a sample index to depth for a given antenna separation. Two-way travel time and
+        /// soil velocity give half the path length, and the depth is one leg of the triangle that
+        /// has half the separation as its other leg.
+        /// </summary>
+        public static double CalculateDepth(int _sample, double _soilV, double _antennaSep, double _smpFreq)
+        {
+            double zeroOffset = _antennaSep / _soilV;
+
+            if (_sample == 0) {
+                return 0;
+            }
+
+            double timeMetre = 1 / _smpFreq * (double) _sample + zeroOffset;
+            return Math.Sqrt(((_soilV * timeMetre) / 2 * ((_soilV * timeMetre) / 2)) - (_antennaSep / 2) * (_antennaSep / 2));
+        }
+
+        /// <summary>
+        /// Returns the RMS of the difference between two traces over the last bottomFraction of
+        /// samples. For example, 1000 samples with 0.2 gives samples 800–999.
+        /// </summary>
+        public static double CalculateNoiseLevel(double[] trace1, double[] trace2, double bottomFraction = 0.2)
+        {
+            if (trace1.Length != trace2.Length)
+                throw new ArgumentException("Traces must have the same length");
+
+            int length = trace1.Length;
+            double[] difference = new double[length];
+
+            for (int i = 0; i < length; i++) {
+                difference[i] = trace1[i] - trace2[i];
+            }
+
+            int startIndex = (int) (length * (1 - bottomFraction));
+            double[] bottomPart = new double[length - startIndex];
+            Array.Copy(difference, startIndex, bottomPart, 0, bottomPart.Length);
+
+            return CalculateRMS(bottomPart);
+        }
+
+        public static double CalculateRMS(double[] signal)
+        {
+            double sum = 0;
+
+            foreach (double value in signal) {
+                sum += value * value;
+            }
+
+            // An empty signal returns NaN.
+            return Math.Sqrt(sum / signal.Length);
+        }
+    }
+}
