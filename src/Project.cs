@@ -12,7 +12,7 @@ namespace ViewR
     /// Loads one survey folder: every swath whose header files match the format of the chosen
     /// profile file, together with its offset and positioning files.
     /// </summary>
-    internal class Project
+    public class Project
     {
         public string pathToProjectDirectory;
         public string projectName;

@@ -30,7 +30,7 @@ namespace ViewR
         /// <summary>
         /// Number of data samples per radar trace
         /// </summary>
-        private int numberOfSamples = 512;
+        public int numberOfSamples = 512;
 
         /// <summary>
         /// Number of radar traces

@@ -61,7 +61,7 @@ namespace ViewR {
         private DispatcherTimer dispatcherTimer;
 
         private string profileFilePath;
-        private RadarProfileTwo radarProfile;
+        public RadarProfileTwo radarProfile;
 
         public RadargramControl() {
 

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ScottPlot;
-using ScottPlot.Drawing.Colormaps;
 
 namespace ViewR
 {

@@ -20,6 +20,8 @@ namespace ViewR
         private bool _isClickHandled;
         public event Action<double, double> SingleClick;
 
+        public bool IsScrollEnabled { get; set; } = true;
+
         public ScrollHandler(ScrollViewer scrollViewer)
         {
             this._scrollViewer = scrollViewer;
@@ -36,7 +38,7 @@ namespace ViewR
         {
             // Presses on a scrollbar are not captured, so the scrollbar keeps its own drag
             // behaviour.
-            if (IsClickOnScrollbar(e))
+            if (!IsScrollEnabled || IsClickOnScrollbar(e))
             {
                 return;
             }
@@ -50,6 +52,11 @@ namespace ViewR
 
         private void ScrollViewer_MouseMove(object sender, MouseEventArgs e)
         {
+            if (!IsScrollEnabled)
+            {
+                return;
+            }
+
             // A click that has been reported stops scrolling until the next press clears
             // _isClickHandled.
             if (_scrollViewer.IsMouseCaptured && !_isClickHandled)
@@ -70,6 +77,14 @@ namespace ViewR
 
         private void ScrollViewer_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
+            if (!IsScrollEnabled)
+            {
+                // Capture is released even while disabled, so a press taken before disabling does not
+                // leave it held.
+                _scrollViewer.ReleaseMouseCapture();
+                return;
+            }
+
             // _isDragging is cleared on every release, so each press starts fresh.
             if (!_isDragging && !_isClickHandled)
             {

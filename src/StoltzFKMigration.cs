@@ -111,11 +111,11 @@ public static class StoltzFKMigration
             Array.Sort(freqs, magnitudes);
 
             // Skapa plot
-            var plt = new ScottPlot.Plot(800, 600);
+            var plt = new ScottPlot.Plot();
             plt.Title("FFT-spektrum (Trace 0)");
             plt.XLabel("Frekvens (MHz)");
             plt.YLabel("Amplitud (dB)");
-            plt.AddScatter(freqs, magnitudes);
+            plt.Add.Scatter(freqs, magnitudes);
 
             // Visa plot i ett wpf fönster
             var viewer = new ScottPlot.WpfPlotViewer(plt, 600, 400, "ScottPlot Viewer");

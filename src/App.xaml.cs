@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ViewR
+{
+    public partial class App : Application
+    {
+    }
+}
