@@ -31,6 +31,11 @@ namespace ViewR
 
         public int positioningSystem = -1;
 
+        // The swath of the chosen profile file, and the kind of antenna.
+        public int selectedSwathIndex;
+        public bool isDualChannel;
+        public bool isArray;
+
         public Project(string profileFilepath)
         {
             LoadProject(profileFilepath);
@@ -50,6 +55,12 @@ namespace ViewR
             // This pattern has no end anchor, unlike the others.
             var isRadSwath = Regex.Match(filename, @"^(.+_(\d{3,4}))_(\d{2}_(\d{1}))\.rd3").Success;
             var isRadStreet = Regex.Match(filename, @"^(.+_(\d{3,4}))_A(\d{2,3})\.rd3$").Success;
+
+            // Every format names its files project_swath_channel; mono and cross-over files hold
+            // the two channels of a dual-frequency antenna, the others one channel of an array.
+            projectName = Regex.Match(filename, @"^(.+)_\d{3,4}_").Groups[1].Value;
+            isDualChannel = isIprbMono || isIprbCross;
+            isArray = !isDualChannel;
 
             string headerFilePattern = "";
             string headerFileEndingPattern = "";
@@ -131,6 +142,7 @@ namespace ViewR
             foreach (var swathName in swathNames) {
                 var swath = new Swath();
                 swath.swathName = swathName;
+                swath.SwathNumber = int.Parse(Regex.Match(swathName, @"\d+$").Value);
                 swath.ProjectName = projectName;
 
                 // The swath name is used as a regex without escaping, and the match runs against
@@ -155,12 +167,19 @@ namespace ViewR
                     // The path is built from the naming convention rather than found in the
                     // listing. It is only passed on, and AddFilePaths also receives the full file
                     // list.
-                    string headerFileProfilePath = pathToProjectDirectory + "\\" + swathName + "_" + fileFormatPostfix + profileNumber.ToString(profileNumberFormat) + headerFileEnding;
-                    string binaryFileProfilePath = pathToProjectDirectory + "\\" + swathName + "_" + fileFormatPostfix + profileNumber.ToString(profileNumberFormat) + binaryFileEnding;
+                    string headerFileProfilePath = Path.Combine(pathToProjectDirectory, swathName + "_" + fileFormatPostfix + profileNumber.ToString(profileNumberFormat) + headerFileEnding);
+                    string binaryFileProfilePath = Path.Combine(pathToProjectDirectory, swathName + "_" + fileFormatPostfix + profileNumber.ToString(profileNumberFormat) + binaryFileEnding);
 
                     profile.profileName = swathName + "_" + fileFormatPostfix + profileNumber.ToString(profileNumberFormat);
+                    profile.profileNumberName = profileNumber.ToString(profileNumberFormat);
+                    profile.SwathName = swathName;
+                    profile.SwathNumber = swath.SwathNumber;
+                    profile.channelIndex = i;
 
-                    profile.AddFilePaths(headerFileProfilePath, binaryFileProfilePath, projectFiles);
+                    if (profile.AddFilePaths(headerFileProfilePath, binaryFileProfilePath, projectFiles)) {
+                        swath.headerFilePaths.Add(headerFileProfilePath);
+                        swath.binaryFilePaths.Add(binaryFileProfilePath);
+                    }
                 }
 
                 if(isIprbNormal)
@@ -207,9 +226,15 @@ namespace ViewR
                 // A swath is kept only if both its offset and its positioning checks passed.
                 // Rejected swaths are dropped without any further notice.
                 if (swath.hasValidOffsetData && swath.hasValidPositioningFiles) {
+                    if (swath.LoadGpsPositions() || swath.LoadTspPositions()) {
+                        swath.linearInterpolatedPosData = swath.RunLinearInterPolationOnPosList(swath.rawPosDataList);
+                        swath.CalculateSpeedForAllPos(swath.linearInterpolatedPosData);
+                    }
                     swathList.Add(swath);
                 }
             }
+
+            selectedSwathIndex = Math.Max(0, swathList.ToList().FindIndex(s => filename.StartsWith(s.swathName + "_")));
 
             // The whole project uses the first kept swath's positioning system. First throws if no
             // swath passed the checks.

@@ -136,19 +136,24 @@ namespace ViewR {
         /// </summary>
         public static double[] CalculateGainArrayForAvgTrae(Swath _swath, double[] _avgTrace, int _samples)
         {
+            return CalculateGainArrayForAvgTrae(_swath.antenneaFreqency, _swath.sampleFrequency, _avgTrace, _samples);
+        }
+
+        public static double[] CalculateGainArrayForAvgTrae(int antenneaFreqency, int sampleFrequency, double[] _avgTrace, int _samples)
+        {
             double[] gainArray = new double[_samples];
             int lastSampleBelowZeroLevel = 0;
 
             double[] tempGainArray = new double[_samples];
 
-            float x = (1 / (float) _swath.antenneaFreqency);
+            float x = (1 / (float) antenneaFreqency);
 
             // A zero antenna frequency would give an infinite period, so it is replaced with
             // 3/1350.
-            if (_swath.antenneaFreqency == 0)
+            if (antenneaFreqency == 0)
                 x = (3.0f / 1350);
 
-            int antennaHalfPeriod = (int) (x / (1 / (double) _swath.sampleFrequency));
+            int antennaHalfPeriod = (int) (x / (1 / (double) sampleFrequency));
 
             double threshold = 32768;
 
@@ -252,6 +257,51 @@ namespace ViewR {
 
             // An empty signal returns NaN.
             return Math.Sqrt(sum / signal.Length);
+        }
+
+        /// <summary>
+        /// Two-way travel time to depth with offset antennas, less the direct-wave time: depth 1,
+        /// separation 0, velocity 0.1, frequency 1 gives 20 + 1 = 21.
+        /// </summary>
+        public static int CalculateSampleFromDepth(double _depth, double _antennaSeperation, double _soilVelocity, double _sampleFrequency)
+        {
+            var temp = 2.0 * Math.Sqrt((_depth * _depth) + (_antennaSeperation / 2.0 * (_antennaSeperation / 2.0))) / _soilVelocity;
+            return ((int)(_sampleFrequency * (temp - (_antennaSeperation / _soilVelocity)))) + 1;
+        }
+
+        public static int CalculateSampleFromTime(double _time, double _sampleFrequency)
+        {
+            // Sample period times 1000; with frequency in MHz this is nanoseconds, the unit of
+            // _time.
+            double sampleTime = 1.0/_sampleFrequency * 1e3;
+            return ((int)(_time / sampleTime));
+        }
+
+        /// <summary>
+        /// Time in ns of a sample count at a sampling frequency in MHz.
+        /// </summary>
+        public static double CalculateTimeFromSample(int _sample, int _sampleFrequency)
+        {
+            return _sample * 1e3 / _sampleFrequency;
+        }
+
+        /// <summary>
+        /// Depth in metres below the zero level; samples above it give negative depths.
+        /// </summary>
+        public static double CalculateDepthFromSample(int _sample, int _zeroLevel, double _antennaSeparation, double _soilVelocity, int _sampleFrequency)
+        {
+            int samplesBelowZeroLevel = _sample - _zeroLevel;
+            double depth = CalculateDepth(Math.Abs(samplesBelowZeroLevel), _soilVelocity, _antennaSeparation, _sampleFrequency);
+            return samplesBelowZeroLevel < 0 ? -depth : depth;
+        }
+
+        /// <summary>
+        /// Width in pixels of the whole desktop, so a buffer of that many traces fills any one
+        /// screen.
+        /// </summary>
+        public static int GetMaxWidth()
+        {
+            return (int)SystemParameters.VirtualScreenWidth;
         }
     }
 }

@@ -25,6 +25,31 @@ namespace ViewR
         double[] gausArray; double gausArraySum;
         public string pathToBinaryFile;
         public string pathToHeaderFile;
+        public string profileNumberName;
+        public string SwathName;
+        public int SwathNumber;
+        public int channelIndex;
+        public double soilVelocity = 100;
+        public double talonAntennaSeparation;
+        public int maxZeroLevelForSwath;
+        public int minZeroLevelForSwath;
+        public bool autoZeroLevel;
+
+        /// <summary>
+        /// Gain per sample, from the zero level down, set by LoadDataToBuffer.
+        /// </summary>
+        public double[] gainArray;
+
+        /// <summary>
+        /// The zero level of the header, where time is counted from; zeroLevel may be auto-picked.
+        /// </summary>
+        public int timeZeroSampleIndex;
+
+        /// <summary>
+        /// Samples this profile's zero level lies above the deepest one of its swath, which shifts
+        /// it into line with the others.
+        /// </summary>
+        public int sampleOffset => maxZeroLevelForSwath - zeroLevel;
 
 
         /// <summary>
@@ -116,10 +141,16 @@ namespace ViewR
         /// The buffers are sized with the current numberOfSamples, so ReadHeaderFile must run
         /// first, or the default of 512 is used.
         /// </summary>
-        public void Init(int bufferWidth, int bkgWidth)
+        public void Init(int bufferWidth, int bkgWidth, bool autoPickZeroLevel)
         {
             this.bufferWidth = bufferWidth;
             this.bkgWidth = bkgWidth;
+
+            timeZeroSampleIndex = zeroLevel;
+            if (autoPickZeroLevel)
+            {
+                FindZeroLevelsForProfile(100);
+            }
 
             filteredGprDataBuffer1D = new double[bufferWidth * numberOfSamples];
             avgDataBuffer1D = new double[bufferWidth * numberOfSamples];
@@ -169,6 +200,12 @@ namespace ViewR
                     case "RUNS":
                         runs = int.Parse(valueTxt);
                         break;
+                    case "SOIL VELOCITY":
+                        soilVelocity = double.Parse(valueTxt, System.Globalization.CultureInfo.InvariantCulture);
+                        break;
+                    case "ANTENNA SEPARATION":
+                        talonAntennaSeparation = double.Parse(valueTxt, System.Globalization.CultureInfo.InvariantCulture);
+                        break;
                     default:
                         break;
                 }
@@ -206,11 +243,20 @@ namespace ViewR
         /// <summary>
         /// Fills the buffer for the traces from leftTarget to rightTarget. Traces the buffer
         /// already holds are moved inside the arrays rather than read again, and only the uncovered
-        /// columns are read from the file. Errors are written to the console and leave the buffer
-        /// partly updated.
+        /// columns are read from the file; forceFullReload reads them all, as a changed data filter
+        /// needs. Errors are written to the console and leave the buffer partly updated. The gain
+        /// is then recomputed for the buffer.
         /// </summary>
-        public void LoadDataToBuffer(int leftTarget, int rightTarget)
+        public void LoadDataToBuffer(int leftTarget, int rightTarget, bool forceFullReload, Filterparameters filterparameters)
         {
+            backgoundRemovalEnabled = filterparameters.backgroundRemovalEnabled;
+            autoZeroLevel = filterparameters.autoZeroLevel;
+            if (forceFullReload)
+            {
+                firstTraceInBuffer = 0;
+                lastTraceInBuffer = 0;
+            }
+
             try
             {
                 using (var fileStream = new FileStream(pathToBinaryFile, FileMode.Open, FileAccess.Read))
@@ -326,18 +372,30 @@ namespace ViewR
                             }
 
 
-                            // Dewow writes the filtered trace into the buffer column, which is
-                            // then added to the background sum below.
-                            RunDewowFilterOnTrace(rawTrace, trace);
+                            // Each filter writes the filtered trace into the buffer column,
+                            // which is then added to the background sum below.
+                            if (filterparameters.dcEnabled)
+                            {
+                                DcFilter(rawTrace, trace);
+                                Array.Copy(filteredGprDataBuffer1D, trace * numberOfSamples, rawTrace, 0, numberOfSamples);
+                            }
+                            if (filterparameters.dewowEnabled)
+                            {
+                                RunDewowFilterOnTrace(rawTrace, trace);
+                            }
+                            else
+                            {
+                                Array.Copy(rawTrace, 0, filteredGprDataBuffer1D, trace * numberOfSamples, numberOfSamples);
+                            }
 
                             if (backgoundRemovalEnabled)
                             {
                                 for (int j = 0; j < numberOfSamples; j++)
                                 {
-                                    // Once a depth has more than bkgWidth entries, the column
-                                    // bkgWidth places back is dropped from the sum, which keeps a
-                                    // running window.
-                                    if (bkgCount[j] > bkgWidth)
+                                    // Once a depth has bkgWidth entries, the column bkgWidth
+                                    // places back is dropped from the sum, which keeps a running
+                                    // window of the last bkgWidth columns.
+                                    if (bkgCount[j] >= bkgWidth)
                                     {
                                         bkgSum[j] -= filteredGprDataBuffer1D[(trace - bkgWidth) * numberOfSamples + j];
                                         bkgCount[j]--;
@@ -351,6 +409,10 @@ namespace ViewR
                                     avgDataBuffer1D[trace * numberOfSamples + j] = bkgSum[j] / bkgCount[j];
                                 }
                             }
+                            else
+                            {
+                                Array.Clear(avgDataBuffer1D, trace * numberOfSamples, numberOfSamples);
+                            }
                         }
                     }
 
@@ -363,6 +425,69 @@ namespace ViewR
             {
                 Console.WriteLine("Error reading the binary file: " + excp.Message);
             }
+
+            CalculateGainArray(filterparameters);
+        }
+
+        /// <summary>
+        /// Gain from the zero level down: the linear and exponential terms of the sliders (0..100,
+        /// squared so the low end is finer), squared again, or the auto gain curve of the buffer's
+        /// mean amplitude; then the contrast factor (-100..100) on every sample. With all sliders
+        /// at 0 the gain is 1.
+        /// </summary>
+        private void CalculateGainArray(Filterparameters filterparameters)
+        {
+            gainArray = new double[numberOfSamples];
+            int offsetSample = Math.Clamp(zeroLevel, 0, numberOfSamples - 1);
+            int sliderMax = 100;
+
+            double linearFunctionRange = Math.Sqrt(32768) / (numberOfSamples - offsetSample); // sqrt of 16bit unsigned integer
+            double exponentialfunctionRange = Math.Log(32768) / (numberOfSamples - offsetSample);
+            double linearMuliplier = Math.Pow(filterparameters.linearGain, 2) / sliderMax;
+            double expoMultilpier = Math.Pow(filterparameters.exponentialGain, 2) / sliderMax;
+            double contrastFactor = Math.Exp(Math.Log(32768) / sliderMax * (Math.Pow(filterparameters.contrast, 2) / sliderMax));
+            if (filterparameters.contrast < 0)
+            {
+                contrastFactor = 1 / contrastFactor;
+            }
+
+            double[] autoGainArray = filterparameters.autoGain ? CalculateAutoGainArray(offsetSample) : null;
+
+            for (int i = 0; i < numberOfSamples; i++)
+            {
+                if (autoGainArray != null)
+                {
+                    gainArray[i] = autoGainArray[Math.Clamp(i - offsetSample, 0, autoGainArray.Length - 1)];
+                }
+                else if (i >= offsetSample)
+                {
+                    gainArray[i] = Math.Pow(((i - offsetSample) * linearFunctionRange / sliderMax) * linearMuliplier + Math.Exp((exponentialfunctionRange / sliderMax) * (i - offsetSample) * expoMultilpier), 2);
+                }
+                else
+                {
+                    gainArray[i] = 1;
+                }
+                gainArray[i] *= contrastFactor;
+            }
+        }
+
+        /// <summary>
+        /// Auto gain from the mean absolute amplitude, background removed, of the buffered traces
+        /// below the zero level.
+        /// </summary>
+        private double[] CalculateAutoGainArray(int offsetSample)
+        {
+            int length = numberOfSamples - offsetSample;
+            var avgTrace = new double[length];
+            for (int trace = 0; trace < bufferWidth; trace++)
+            {
+                for (int s = 0; s < length; s++)
+                {
+                    int index = trace * numberOfSamples + offsetSample + s;
+                    avgTrace[s] += Math.Abs(filteredGprDataBuffer1D[index] - avgDataBuffer1D[index]) / bufferWidth;
+                }
+            }
+            return RadarDataFunctions.CalculateGainArrayForAvgTrae(antennaFrequency, samplingFrequency, avgTrace, length);
         }
 
         /// <summary>

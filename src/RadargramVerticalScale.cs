@@ -102,33 +102,15 @@ namespace ViewR
         {
           case MODE_DEPTH:
             k++;
-            p = CalculateSampleFromDepth(k, _antennaSeperation, _soilVelocity, _sampleFrequency) + ZL;
+            p = RadarDataFunctions.CalculateSampleFromDepth(k, _antennaSeperation, _soilVelocity, _sampleFrequency) + ZL;
             break;
 
           case MODE_TIME:
             k += 10;
-            p = CalculateSampleFromTime(k, _sampleFrequency) + ZL;
+            p = RadarDataFunctions.CalculateSampleFromTime(k, _sampleFrequency) + ZL;
             break;
         }
       }
-    }
-
-    /// <summary>
-    /// Two-way travel time to depth with offset antennas, less the direct-wave time: depth 1,
-    /// separation 0, velocity 0.1, frequency 1 gives 20 + 1 = 21.
-    /// </summary>
-    private static int CalculateSampleFromDepth(double _depth, double _antennaSeperation, double _soilVelocity, double _sampleFrequency)
-    {
-      var temp = 2.0 * Math.Sqrt((_depth * _depth) + (_antennaSeperation / 2.0 * (_antennaSeperation / 2.0))) / _soilVelocity;
-      return ((int)(_sampleFrequency * (temp - (_antennaSeperation / _soilVelocity)))) + 1;
-    }
-
-    private static int CalculateSampleFromTime(double _time, double _sampleFrequency)
-    {
-      // Sample period times 1000; with frequency in GHz this is picoseconds, so k in nanoseconds
-      // is divided by it.
-      double sampleTime = 1.0/_sampleFrequency * 1e3;
-      return ((int)(_time / sampleTime));
     }
   }
 }

@@ -1350,34 +1350,7 @@ namespace ViewR
         /// <returns></returns>
         public bool LoadOrdFileForSwath(Swath _swath)
         {
-            StreamReader file = new (_swath.ordFilePath);
-
-            string? _line;
-            while ((_line = file.ReadLine()) != null)
-            {
-                string[] _parts = _line.Split(" ");
-                if (_parts.Length == 4)
-                {
-                    if (int.Parse(_parts[3]) == 1)
-                    {
-                        _swath.channelXOffsetList.Add(double.Parse(_parts[1], CultureInfo.InvariantCulture));
-                        _swath.channelYOffsetList.Add(double.Parse(_parts[2], CultureInfo.InvariantCulture));
-                    }
-                }
-            }
-
-            // When the channel X offsets decrease from first to last, the swath is marked
-            // inverted, and drawing then reverses the profile order.
-            if (_swath.channelXOffsetList[^1] < _swath.channelXOffsetList[0])
-            {
-                _swath.inverted = true;
-            }
-
-            if (_swath.channelXOffsetList.Count > 2)
-            {
-
-                _swath.channelSeperation = Math.Abs(_swath.channelXOffsetList[1] - _swath.channelXOffsetList[0]);
-            }
+            _swath.LoadOrdFileForSwath();
 
             // Channel pixel width is channel spacing divided by trace spacing. For example, 0.1 /
             // 0.05 gives 2 trace widths per channel row.
@@ -1394,27 +1367,7 @@ namespace ViewR
         /// <returns></returns>
         public bool LoadCfbFileForSwath(Swath _swath)
         {
-            StreamReader file = new (_swath.cfbFilePath);
-
-            string? _line;
-            while ((_line = file.ReadLine()) != null)
-            {
-                string[] _parts = _line.Split(" ");
-                if (_parts.Length == 5)
-                {
-                    if (int.Parse(_parts[4]) == 1)
-                    {
-                        _swath.channelXOffsetList.Add(double.Parse(_parts[2], CultureInfo.InvariantCulture));
-                        _swath.channelYOffsetList.Add(double.Parse(_parts[3], CultureInfo.InvariantCulture));
-                    }
-                }
-            }
-
-            if (_swath.channelXOffsetList.Count > 2)
-            {
-
-                _swath.channelSeperation = Math.Abs(_swath.channelXOffsetList[1] - _swath.channelXOffsetList[0]);
-            }
+            _swath.LoadCfbFile();
 
             topSwathViewChannelPixWidth = (float)(_swath.channelSeperation / _swath.distanceInterval);
             return true;

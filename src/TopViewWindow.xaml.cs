@@ -333,39 +333,6 @@ namespace ViewR
             };
         }
 
-        /// <summary>
-        /// Linear interpolation by trace number. An index outside the two positions returns a clone
-        /// of the nearer one. For example, traces 10 and 20 at index 15 give deltaFrac 0.5, the
-        /// midpoint.
-        /// </summary>
-        static PosData InterpolatePosData(PosData firstPosition, PosData secondPosition, int interpolationIndex)
-        {
-            if (interpolationIndex <= firstPosition.traceNumber)
-                return firstPosition.Clone() as PosData;
-
-            if (interpolationIndex >= secondPosition.traceNumber)
-                return secondPosition.Clone() as PosData;
-
-            double deltaFrac = (double)(interpolationIndex - firstPosition.traceNumber) / (secondPosition.traceNumber - firstPosition.traceNumber);
-            PosData interpolatedPosData = firstPosition.Clone() as PosData;
-            interpolatedPosData.lat = (1 - deltaFrac) * firstPosition.lat + deltaFrac * secondPosition.lat;
-            interpolatedPosData.lon = (1 - deltaFrac) * firstPosition.lon + deltaFrac * secondPosition.lon;
-            interpolatedPosData.UtmX = (1 - deltaFrac) * firstPosition.UtmX + deltaFrac * secondPosition.UtmX;
-            interpolatedPosData.UtmY = (1 - deltaFrac) * firstPosition.UtmY + deltaFrac * secondPosition.UtmY;
-            interpolatedPosData.traceNumber = interpolationIndex;
-
-            // Take lower surveyStatus
-            interpolatedPosData.status = Math.Min(firstPosition.status, secondPosition.status);
-
-            if (interpolatedPosData.status == 5)
-            {
-                if (firstPosition.status == 5 || firstPosition.status == 5)
-                    interpolatedPosData.status = 5;
-            }
-
-            return interpolatedPosData;
-        }
-
         private void CutSwath(int _swathnumber, string _destionationFolder, int startTrace, int stopTrace, string _newSwathName)
         {
             // First throws if no swath has this number.

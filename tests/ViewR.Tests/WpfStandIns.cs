@@ -11,6 +11,11 @@ namespace System.Windows
             Shown.Add(text);
         }
     }
+
+    public static class SystemParameters
+    {
+        public static double VirtualScreenWidth => 0;
+    }
 }
 
 namespace ScottPlot

@@ -1,0 +1,43 @@
+using ViewR.MapVisualisation;
+using Xunit;
+
+namespace ViewR.Tests
+{
+    public class RadarDataFunctionsTests
+    {
+        [Fact]
+        public void DepthAndTimeConversionsRoundTrip()
+        {
+            // 1 m at 100 m/µs with 0.2 m separation, sampled at 6400 MHz.
+            int sample = RadarDataFunctions.CalculateSampleFromDepth(1.0, 0.2, 100, 6400) + 30;
+            double depth = RadarDataFunctions.CalculateDepthFromSample(sample, 30, 0.2, 100, 6400);
+            double oneSample = 100 / 6400.0 / 2;
+            Assert.InRange(depth, 1.0, 1.0 + oneSample);
+            Assert.True(RadarDataFunctions.CalculateDepthFromSample(20, 30, 0.2, 100, 6400) < 0);
+
+            Assert.Equal(64, RadarDataFunctions.CalculateSampleFromTime(10, 6400));
+            Assert.Equal(10, RadarDataFunctions.CalculateTimeFromSample(64, 6400), 9);
+        }
+
+        [Fact]
+        public void UtmConversionHitsKnownPointsAndRoundTrips()
+        {
+            double northing = 0, easting = 0, lat = 0, lon = 0;
+            string zone = "";
+
+            GeoConvertor.LLtoUTM(23, 0, 0, ref northing, ref easting, ref zone);
+            Assert.Equal("31N", zone);
+            Assert.Equal(166021.443, easting, 2);
+            Assert.Equal(0, northing, 3);
+
+            foreach (var (pointLat, pointLon) in new[] { (59.3293, 18.0686), (-33.8688, 151.2093) })
+            {
+                GeoConvertor.LLtoUTM(23, pointLat, pointLon, ref northing, ref easting, ref zone);
+                GeoConvertor.UTMtoLL(23, northing, easting, zone, ref lat, ref lon);
+                Assert.Equal(pointLat, lat, 7);
+                Assert.Equal(pointLon, lon, 7);
+            }
+            Assert.Equal("56H", zone);
+        }
+    }
+}
