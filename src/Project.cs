@@ -175,6 +175,7 @@ namespace ViewR
                     profile.SwathName = swathName;
                     profile.SwathNumber = swath.SwathNumber;
                     profile.channelIndex = i;
+                    profile.markerList = swath.markerList;
 
                     if (profile.AddFilePaths(headerFileProfilePath, binaryFileProfilePath, projectFiles)) {
                         swath.headerFilePaths.Add(headerFileProfilePath);

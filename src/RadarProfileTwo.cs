@@ -34,6 +34,7 @@ namespace ViewR
         public int maxZeroLevelForSwath;
         public int minZeroLevelForSwath;
         public bool autoZeroLevel;
+        public List<(int trace, int sample)> markerList;
 
         /// <summary>
         /// Gain per sample, from the zero level down, set by LoadDataToBuffer.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -7,11 +8,36 @@ using Microsoft.Win32;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Input;
+using System.Windows.Shapes;
 
 namespace ViewR {
     public partial class RadargramControl : System.Windows.Controls.UserControl {
         public event EventHandler<ScrollChangedEventArgs>? ScrollChanged;
         public event EventHandler<(double scale, double horizontalOffset, double verticalOffset)>? ZoomChanged;
+        // (trace, sample, sample below zero level, channel, value, trace data)
+        public event EventHandler<(int, int, int, int, double, double[])>? RadarGramClick;
+        // (first sample, sample count, profile, the selected traces)
+        public event EventHandler<(int, int, RadarProfileTwo, List<double[]>)>? SelectRectangleFinnished;
+        public event EventHandler<int>? VerticalScaleChanged;
+
+        // The last click. The row is in the image, which starts at the zero level when the profile
+        // has auto zero level; the sample counts from the top of the trace.
+        public int clickedTrace;
+        public int clickedRowInCanvas;
+        public int clickedSample;
+        public int clickedSampleBelowZeroLevel;
+        public double clickedSampleValue;
+        public double[] clickedTraceData;
+        public bool selectionRectangleMode;
+
+        private SelectionRectangle selectionRectangle;
+        private RadargramVerticalScaleTwo verticalScale;
+        private RadargramHorizontalScale horizontalScale;
+        private int verticalScaleMode; // 0: time, 1: depth, 2: sample
+        private Line verticalCursorLine;
+        private Line horizontalCursorLine;
+        private readonly List<Line> markerLines = new List<Line>();
+        private Visibility markerVisibility = Visibility.Collapsed;
         private WriteableBitmap wbitmap;
 
         private Image radarGramImage;
@@ -67,8 +93,269 @@ namespace ViewR {
 
             InitializeComponent();
             scrollhandler = new ScrollHandler(RadargramScrollViewer);
+            scrollhandler.SingleClick += Scrollhandler_SingleClick;
             RadargramScrollViewer.ScrollChanged += MyScrollViewer_ScrollChanged;
             RadargramScrollViewer.PreviewMouseWheel += ScrollViewer_MouseWheel;
+            RadargramScrollViewer.PreviewMouseLeftButtonDown += Selection_MouseLeftButtonDown;
+            RadargramScrollViewer.MouseMove += Selection_MouseMove;
+            RadargramScrollViewer.PreviewMouseLeftButtonUp += Selection_MouseLeftButtonUp;
+        }
+
+        private void Scrollhandler_SingleClick(double x, double y)
+        {
+            if (radarProfile == null || selectionRectangleMode) return;
+
+            int trace = (int)((x + RadargramScrollViewer.HorizontalOffset) / scaleFactor);
+            int row = (int)((y + RadargramScrollViewer.VerticalOffset) / scaleFactor);
+            ClikedOnRadargram(trace, row, true);
+        }
+
+        /// <summary>
+        /// Sets the clicked values from the buffer, which holds the trace only while it is on or
+        /// near the screen; otherwise the trace data is null. Moves the cursor, which ShowCursor
+        /// makes visible.
+        /// </summary>
+        public void ClikedOnRadargram(int trace, int row, bool raiseEvent)
+        {
+            clickedTrace = Math.Clamp(trace, 0, numberOfTraces - 1);
+            clickedRowInCanvas = Math.Clamp(row, 0, numberOfSamples - 1);
+            clickedSampleBelowZeroLevel = clickedRowInCanvas;
+            clickedSample = clickedRowInCanvas + ZeroLevelRow();
+
+            clickedTraceData = BufferedTrace(clickedTrace);
+            clickedSampleValue = (clickedTraceData != null && clickedSample < numberOfSamples) ? clickedTraceData[clickedSample] : 0;
+
+            PlaceCursor();
+
+            if (raiseEvent)
+            {
+                RadarGramClick?.Invoke(this, (clickedTrace, clickedSample, clickedSampleBelowZeroLevel, radarProfile.channelIndex, clickedSampleValue, clickedTraceData));
+            }
+        }
+
+        /// <summary>
+        /// The trace with its background removed, or null when the buffer does not hold it.
+        /// </summary>
+        private double[] BufferedTrace(int trace)
+        {
+            int column = trace - firstTraceInBuffer;
+            if (firstTraceInBuffer < 0 || column < 0 || column >= bufferWidth || radarProfile.filteredGprDataBuffer1D == null)
+            {
+                return null;
+            }
+
+            var data = new double[numberOfSamples];
+            for (int s = 0; s < numberOfSamples; s++)
+            {
+                int index = column * numberOfSamples + s;
+                data[s] = radarProfile.filteredGprDataBuffer1D[index] - radarProfile.avgDataBuffer1D[index];
+            }
+            return data;
+        }
+
+        /// <summary>
+        /// The sample shown in the image's first row.
+        /// </summary>
+        private int ZeroLevelRow()
+        {
+            return radarProfile.autoZeroLevel ? radarProfile.zeroLevel : 0;
+        }
+
+        public void ShowCursor()
+        {
+            verticalCursorLine.Visibility = Visibility.Visible;
+            horizontalCursorLine.Visibility = Visibility.Visible;
+        }
+
+        public void HideCursor()
+        {
+            verticalCursorLine.Visibility = Visibility.Collapsed;
+            horizontalCursorLine.Visibility = Visibility.Collapsed;
+        }
+
+        private void PlaceCursor()
+        {
+            double x = (clickedTrace + 0.5) * scaleFactor;
+            double y = (clickedRowInCanvas + 0.5) * scaleFactor;
+            verticalCursorLine.X1 = x;
+            verticalCursorLine.X2 = x;
+            verticalCursorLine.Y2 = numberOfSamples * scaleFactor;
+            horizontalCursorLine.Y1 = y;
+            horizontalCursorLine.Y2 = y;
+            horizontalCursorLine.X2 = numberOfTraces * scaleFactor;
+        }
+
+        /// <summary>
+        /// While on, a drag draws a selection rectangle instead of scrolling.
+        /// </summary>
+        public void SetSelectionRectangleMode(bool enabled)
+        {
+            selectionRectangleMode = enabled;
+            scrollhandler.IsScrollEnabled = !enabled;
+            if (!enabled)
+            {
+                selectionRectangle?.Reset();
+            }
+        }
+
+        private void Selection_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (!selectionRectangleMode || radarProfile == null) return;
+            selectionRectangle.StartSelection(e.GetPosition(RadargramCanvasTwo));
+            RadargramScrollViewer.CaptureMouse();
+        }
+
+        private void Selection_MouseMove(object sender, MouseEventArgs e)
+        {
+            if (!selectionRectangleMode || e.LeftButton != MouseButtonState.Pressed) return;
+            selectionRectangle.UpdateSelection(e.GetPosition(RadargramCanvasTwo), scaleFactor);
+        }
+
+        /// <summary>
+        /// Hands on the buffered traces the rectangle covers, whole, with the rectangle's first
+        /// sample and sample count.
+        /// </summary>
+        private void Selection_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            if (!selectionRectangleMode || radarProfile == null) return;
+            RadargramScrollViewer.ReleaseMouseCapture();
+            selectionRectangle.FinishSelection();
+
+            var selectedTraces = new List<double[]>();
+            for (int trace = selectionRectangle.startTrace; trace < selectionRectangle.startTrace + selectionRectangle.tracediff; trace++)
+            {
+                double[] data = BufferedTrace(trace);
+                if (data != null) selectedTraces.Add(data);
+            }
+
+            if (selectedTraces.Count > 0)
+            {
+                SelectRectangleFinnished?.Invoke(this, (selectionRectangle.startSample + ZeroLevelRow(), selectionRectangle.samplediff, radarProfile, selectedTraces));
+            }
+        }
+
+        public void DisplayMarkers(Visibility visibility)
+        {
+            markerVisibility = visibility;
+            foreach (Line markerLine in markerLines)
+            {
+                markerLine.Visibility = visibility;
+            }
+        }
+
+        /// <summary>
+        /// A line down the radargram at each marker of the swath.
+        /// </summary>
+        private void PlaceMarkers()
+        {
+            foreach (Line markerLine in markerLines)
+            {
+                RadargramCanvasTwo.Children.Remove(markerLine);
+            }
+            markerLines.Clear();
+
+            if (radarProfile.markerList == null) return;
+            foreach (var marker in radarProfile.markerList)
+            {
+                double x = (marker.trace + 0.5) * scaleFactor;
+                var markerLine = new Line
+                {
+                    Tag = "Marker",
+                    X1 = x,
+                    X2 = x,
+                    Y2 = numberOfSamples * scaleFactor,
+                    Stroke = Brushes.DeepPink,
+                    StrokeThickness = 2,
+                    Visibility = markerVisibility
+                };
+                markerLines.Add(markerLine);
+                RadargramCanvasTwo.Children.Add(markerLine);
+            }
+        }
+
+        public void ChangeVerticalScaleMode(int mode)
+        {
+            verticalScaleMode = mode;
+            DrawVerticalScale();
+        }
+
+        /// <summary>
+        /// A double-click on the scale moves on from time to depth to sample.
+        /// </summary>
+        private void VerticalScaleCanvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.ClickCount == 2 && radarProfile != null)
+            {
+                ChangeVerticalScaleMode((verticalScaleMode + 1) % 3);
+                VerticalScaleChanged?.Invoke(this, verticalScaleMode);
+            }
+        }
+
+        private void DrawVerticalScale()
+        {
+            if (verticalScale == null) return;
+
+            int zeroLevelRow = ZeroLevelRow();
+            int mode = verticalScaleMode == 1 ? RadargramVerticalScaleTwo.MODE_DEPTH : RadargramVerticalScaleTwo.MODE_TIME;
+            // Sample mode is a time scale at 1000 MHz, where a nanosecond is one sample, counted
+            // from the first sample of the trace.
+            double frequency = verticalScaleMode == 2 ? 1000 : radarProfile.samplingFrequency;
+            int timeZeroRow = (verticalScaleMode == 2 ? 0 : radarProfile.timeZeroSampleIndex) - zeroLevelRow;
+
+            verticalScale.Draw(numberOfSamples * scaleFactor, scaleFactor, radarProfile.talonAntennaSeparation, radarProfile.soilVelocity,
+                frequency, radarProfile.zeroLevel, timeZeroRow, radarProfile.autoZeroLevel, mode);
+        }
+
+        public void UpdateSoilVelocity(double soilVelocity)
+        {
+            radarProfile.soilVelocity = soilVelocity;
+            verticalScale?.UpdateSoilVelocity(soilVelocity);
+        }
+
+        public void SetHorizontalScaleVisibility(bool show)
+        {
+            HorizontalScaleRow.Height = new GridLength(show ? 30 : 0);
+        }
+
+        public void SetVerticalScaleVisibility(bool show)
+        {
+            VerticalScaleColumn.Width = new GridLength(show ? 40 : 0);
+        }
+
+        public void SetVerticalScrollbarVisibility(bool show)
+        {
+            RadargramScrollViewer.VerticalScrollBarVisibility = show ? ScrollBarVisibility.Visible : ScrollBarVisibility.Hidden;
+        }
+
+        public void SetZoomFromOutside(double scale, double horizontalOffset, double verticalOffset)
+        {
+            SetZoom(scale, horizontalOffset, verticalOffset);
+        }
+
+        public void SetScrollFromOutside(double horizontalOffset, double verticalOffset)
+        {
+            SetScroll(horizontalOffset, verticalOffset);
+        }
+
+        public (double, double) GetScrollOffset()
+        {
+            return (RadargramScrollViewer.HorizontalOffset, RadargramScrollViewer.VerticalOffset);
+        }
+
+        /// <summary>
+        /// Lets go of the bitmap and every drawn element; InitRadargram must run before the control
+        /// is used again.
+        /// </summary>
+        public void Clear()
+        {
+            RadargramCanvasTwo.Children.Clear();
+            HorizontalScaleCanvas.Children.Clear();
+            VerticalScaleCanvas.Children.Clear();
+            markerLines.Clear();
+            wbitmap = null;
+            radarGramImage = null;
+            radarProfile = null;
+            clickedTraceData = null;
         }
 
         private void ScrollViewer_MouseWheel(object sender, MouseWheelEventArgs e)
@@ -120,6 +407,16 @@ namespace ViewR {
 
             RadargramScrollViewer.ScrollToHorizontalOffset(newHorizontalOffset);
             RadargramScrollViewer.ScrollToVerticalOffset(newVerticalOffset);
+
+            // The overlays and scales are in trace and sample units, so they follow the zoom.
+            horizontalScale.DrawHScale(numberOfTraces * newScalefactor, newScalefactor, false);
+            DrawVerticalScale();
+            PlaceCursor();
+            PlaceMarkers();
+            if (selectionRectangle.isActive)
+            {
+                selectionRectangle.UpdateSelectionRectangle(newScalefactor);
+            }
         }
 
         public void SetHorizontalScrollbarVisibility(bool show)
@@ -140,6 +437,8 @@ namespace ViewR {
 
         private void MyScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
+            HorizontalScaleScrollViewer.ScrollToHorizontalOffset(e.HorizontalOffset);
+            VerticalScaleScrollViewer.ScrollToVerticalOffset(e.VerticalOffset);
             ScrollChanged?.Invoke(this, e);
         }
 
@@ -149,7 +448,11 @@ namespace ViewR {
             RadargramScrollViewer.ScrollToVerticalOffset(verticalOffset);
         }
 
-        public void InitRadargram(RadarProfileTwo radarProfile, int numberOfProfiles, int numberOfTraces, int numberOfSamples)
+        /// <summary>
+        /// The window sizes the buffer alike for every profile of the swath and hands it on, with
+        /// the zoom and scroll to start at.
+        /// </summary>
+        public void InitRadargram(RadarProfileTwo radarProfile, int screenWidth, int bufferWidth, int bkgWidth, int numberOfTraces, int numberOfSamples, double scaleFactor, double horizontalOffset, double verticalOffset)
         {            
             RadargramScrollViewer.ScrollToLeftEnd();
             RadargramScrollViewer.ScrollToTop();
@@ -160,27 +463,14 @@ namespace ViewR {
 
             this.numberOfSamples = numberOfSamples;
             this.numberOfTraces = numberOfTraces;
-            // The buffer is limited to the screen width plus two background widths plus the active
-            // width, which is 4048 traces at most. It is capped by the number of traces and is
-            // always at least 1.
-            this.screenWidth = 2048;
-            this.bkgWidth = 400;
-
-            int activeWidth = bkgWidth * 2;
-            bufferWidth = Math.Min(numberOfTraces, screenWidth + bkgWidth * 2 + activeWidth);
-            bufferWidth = Math.Max(bufferWidth, 1);
+            this.screenWidth = screenWidth;
+            this.bkgWidth = bkgWidth;
+            this.bufferWidth = bufferWidth;
+            this.scaleFactor = scaleFactor;
+            firstTraceInBuffer = -1;
             bufferHeight = numberOfSamples;
 
             rect = new Int32Rect(0, 0, bufferWidth, numberOfSamples);
-            rectSwath = new Int32Rect(0, 0, bufferWidth, numberOfProfiles);
-            rectSideSwath = new Int32Rect(0, 0, numberOfProfiles, numberOfSamples);
-
-            // This is a linear gain that starts at 1 and rises by 1 every 10 samples.
-            gainArray = new double[numberOfSamples];
-
-            for (int i = 0; i < numberOfSamples; i++) {
-                gainArray[i] = 1 + (i / 10);
-            }
 
             RadargramCanvasTwo.Height = numberOfSamples * (double)scaleFactor;
             RadargramCanvasTwo.Width = numberOfTraces * (double)scaleFactor;
@@ -202,6 +492,18 @@ namespace ViewR {
             Canvas.SetLeft(radarGramImage, 0);
 
             radarGramImage.RenderTransform = new ScaleTransform((double)scaleFactor, (double)scaleFactor);
+
+            verticalCursorLine = new Line { Tag = "Cursor", Stroke = new SolidColorBrush(ColorPalette.Red), StrokeThickness = 1, Visibility = Visibility.Collapsed };
+            horizontalCursorLine = new Line { Tag = "Cursor", Stroke = new SolidColorBrush(ColorPalette.Red), StrokeThickness = 1, Visibility = Visibility.Collapsed };
+            RadargramCanvasTwo.Children.Add(verticalCursorLine);
+            RadargramCanvasTwo.Children.Add(horizontalCursorLine);
+
+            selectionRectangle = new SelectionRectangle(RadargramCanvasTwo, scaleFactor);
+            verticalScale = new RadargramVerticalScaleTwo(VerticalScaleCanvas);
+            horizontalScale = new RadargramHorizontalScale(HorizontalScaleCanvas);
+            horizontalScale.SetMaxMin(0, numberOfTraces * radarProfile.distanceInterval, radarProfile.distanceInterval);
+
+            SetZoom(scaleFactor, horizontalOffset, verticalOffset);
         }
 
         /// <summary>
@@ -210,6 +512,7 @@ namespace ViewR {
         /// </summary>
         public async Task DrawRadargramAsync(int leftTarget)
         {
+            int zeroLevelRow = ZeroLevelRow();
             byte[] computedRadargramPixels = await Task.Run(() => {
                 byte[] result = new byte[bufferWidth * numberOfSamples];
 
@@ -220,12 +523,19 @@ namespace ViewR {
                     bool bkg = (w == bkgWidth);
 
                     for (int h = 0; h < numberOfSamples; h++) {
-                        var index = c + h;
+                        // With auto zero level the first row shows the zero level, and rows past
+                        // the end of the trace stay mid-gray.
+                        var sample = h + zeroLevelRow;
+                        var index = c + sample;
+                        if (sample >= numberOfSamples) {
+                            result[w + bufferWidth * h] = 128;
+                            continue;
+                        }
 
                         // The averaged trace is subtracted and gain and contrast are applied. The
                         // value is divided by 256 and centred on 128 so that zero shows as
                         // mid-gray, then clamped to a byte.
-                        byte value = (byte) Math.Clamp(((radarProfile.filteredGprDataBuffer1D[index] - radarProfile.avgDataBuffer1D[index]) * gainArray[h] * contrastMultiplier) / 256 + 128, 0, 255);
+                        byte value = (byte) Math.Clamp(((radarProfile.filteredGprDataBuffer1D[index] - radarProfile.avgDataBuffer1D[index]) * radarProfile.gainArray[sample] * contrastMultiplier) / 256 + 128, 0, 255);
 
                         // The column at bkgWidth is drawn black.
                         if (bkg) {
@@ -242,6 +552,8 @@ namespace ViewR {
             await Application.Current.Dispatcher.InvokeAsync(() => {
                 wbitmap.WritePixels(rect, computedRadargramPixels, bufferWidth, 0);
                 Canvas.SetLeft(radarGramImage, leftTarget * scaleFactor);
+                // The first row changes with auto zero level, which is set by the load.
+                DrawVerticalScale();
             });
 
             firstTraceInBuffer = leftTarget;
