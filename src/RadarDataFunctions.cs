@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Numerics;
+using MathNet.Numerics.IntegralTransforms;
 using System.Windows;
 
 namespace ViewR {
@@ -302,6 +304,39 @@ namespace ViewR {
         public static int GetMaxWidth()
         {
             return (int)SystemParameters.VirtualScreenWidth;
+        }
+
+        /// <summary>
+        /// One-sided amplitude spectrum in dB of samples start .. start + count - 1 of each trace,
+        /// clipped to the trace, with the magnitudes averaged over the traces. Bin i lies at
+        /// i * samplingFrequency / count, in the unit of the sampling frequency.
+        /// </summary>
+        public static (double[] frequencies, double[] amplitudes) CalculateAmplitudeSpectrum(List<double[]> traces, double samplingFrequency, int start, int count)
+        {
+            start = Math.Clamp(start, 0, traces[0].Length);
+            count = Math.Min(count, traces[0].Length - start);
+            int bins = count / 2 + 1;
+            double[] frequencies = new double[bins];
+            double[] amplitudes = new double[bins];
+
+            foreach (double[] trace in traces) {
+                Complex[] spectrum = new Complex[count];
+                for (int i = 0; i < count; i++) {
+                    spectrum[i] = new Complex(trace[start + i], 0);
+                }
+                Fourier.Forward(spectrum, FourierOptions.NoScaling);
+
+                for (int i = 0; i < bins; i++) {
+                    amplitudes[i] += spectrum[i].Magnitude / traces.Count;
+                }
+            }
+
+            for (int i = 0; i < bins; i++) {
+                frequencies[i] = i * samplingFrequency / count;
+                // The offset keeps empty bins finite, at -200 dB.
+                amplitudes[i] = 20 * Math.Log10(amplitudes[i] + 1e-10);
+            }
+            return (frequencies, amplitudes);
         }
     }
 }

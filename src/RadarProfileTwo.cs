@@ -61,7 +61,7 @@ namespace ViewR
         /// <summary>
         /// Number of radar traces
         /// </summary>
-        private int numberOfTraces = 512;
+        public int numberOfTraces = 512;
 
         /// <summary>
         /// ZLevel

@@ -20,6 +20,23 @@ namespace ViewR.Tests
         }
 
         [Fact]
+        public void SpectrumOfASinePeaksAtItsFrequency()
+        {
+            // 100 MHz sampled at 1000 MHz; the span from sample 10 runs past the end and is
+            // clipped to 100 samples, 10 MHz a bin.
+            double[] sine = Enumerable.Range(0, 110).Select(i => Math.Sin(2 * Math.PI * 100 * i / 1000.0)).ToArray();
+            double[] silent = new double[110];
+
+            var (frequencies, amplitudes) = RadarDataFunctions.CalculateAmplitudeSpectrum(new List<double[]> { sine, silent }, 1000, 10, 500);
+
+            Assert.Equal(51, frequencies.Length);
+            int peak = Array.IndexOf(amplitudes, amplitudes.Max());
+            Assert.Equal(100, frequencies[peak], 9);
+            // The mean of the sine and a silent trace is half the sine's 50: 20 log10(25).
+            Assert.Equal(20 * Math.Log10(25), amplitudes[peak], 6);
+        }
+
+        [Fact]
         public void UtmConversionHitsKnownPointsAndRoundTrips()
         {
             double northing = 0, easting = 0, lat = 0, lon = 0;
