@@ -288,7 +288,7 @@ namespace ViewR
         /// Thins the track so that neighbouring positions are at least _maxDistance apart. After a
         /// removal, i is stepped back so the new neighbour pair is tested again.
         /// </summary>
-        private static void RunDistanceFilterOnSwath(List<PosData> _positionList, double _maxDistance)
+        public static void RunDistanceFilterOnSwath(List<PosData> _positionList, double _maxDistance)
         {
             for (int i = 0; i < _positionList.Count - 1; i++) {
                 if (_positionList[i].DistanceTo(_positionList[i + 1]) < _maxDistance) {
@@ -320,16 +320,11 @@ namespace ViewR
         }
 
         /// <summary>
-        /// Removes positions whose status is not 2, 4 or 5. The first and last positions are always
-        /// kept.
+        /// Removes positions whose status is not in statusOkList. The first and last positions are
+        /// always kept.
         /// </summary>
-        private void RunStatusFilterOnSwath(List<PosData> _posDataList)
+        public static void RunStatusFilterOnSwath(List<PosData> _posDataList, List<int> statusOkList)
         {
-            List<int> statusOkList = new List<int>();
-            statusOkList.Add(2);
-            statusOkList.Add(4);
-            statusOkList.Add(5);
-
             for (int i = 0; i < _posDataList.Count; i++) {
                 bool posStatusOk = false;
 
@@ -346,6 +341,32 @@ namespace ViewR
                         i--;
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Removes positions where the track turns by more than _maxAngle degrees, the sharpest
+        /// turn first, since a jump of the receiver also bends the track at its neighbours. The
+        /// first and last positions are always kept.
+        /// </summary>
+        public static void RunAngleFilterOnSwath(List<PosData> _positionList, double _maxAngle)
+        {
+            while (true) {
+                int sharpestTurnIndex = -1;
+                double sharpestTurn = _maxAngle;
+                for (int i = 1; i < _positionList.Count - 1; i++) {
+                    double headingIn = Math.Atan2(_positionList[i].UtmY - _positionList[i - 1].UtmY, _positionList[i].UtmX - _positionList[i - 1].UtmX);
+                    double headingOut = Math.Atan2(_positionList[i + 1].UtmY - _positionList[i].UtmY, _positionList[i + 1].UtmX - _positionList[i].UtmX);
+                    double turn = Math.Abs(Math.IEEERemainder(headingOut - headingIn, 2 * Math.PI)) * 180 / Math.PI;
+                    if (turn > sharpestTurn) {
+                        sharpestTurn = turn;
+                        sharpestTurnIndex = i;
+                    }
+                }
+                if (sharpestTurnIndex < 0) {
+                    return;
+                }
+                _positionList.RemoveAt(sharpestTurnIndex);
             }
         }
 

@@ -338,5 +338,15 @@ namespace ViewR {
             }
             return (frequencies, amplitudes);
         }
+
+        /// <summary>
+        /// Gain factor of a contrast setting from -100 to 100: 1 at 0, rising to 32768 at 100 on
+        /// the square of the setting, and its inverse for negative settings.
+        /// </summary>
+        public static double CalculateContrastFactor(double contrast)
+        {
+            double contrastFactor = Math.Exp(Math.Log(32768) / 100 * (Math.Pow(contrast, 2) / 100));
+            return contrast < 0 ? 1 / contrastFactor : contrastFactor;
+        }
     }
 }

@@ -446,11 +446,7 @@ namespace ViewR
             double exponentialfunctionRange = Math.Log(32768) / (numberOfSamples - offsetSample);
             double linearMuliplier = Math.Pow(filterparameters.linearGain, 2) / sliderMax;
             double expoMultilpier = Math.Pow(filterparameters.exponentialGain, 2) / sliderMax;
-            double contrastFactor = Math.Exp(Math.Log(32768) / sliderMax * (Math.Pow(filterparameters.contrast, 2) / sliderMax));
-            if (filterparameters.contrast < 0)
-            {
-                contrastFactor = 1 / contrastFactor;
-            }
+            double contrastFactor = RadarDataFunctions.CalculateContrastFactor(filterparameters.contrast);
 
             double[] autoGainArray = filterparameters.autoGain ? CalculateAutoGainArray(offsetSample) : null;
 

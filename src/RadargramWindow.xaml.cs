@@ -1484,13 +1484,13 @@ namespace ViewR
                 // status bar does not run past the ends.
                 if (currentSwath.rawPosDataList[0].traceNumber > 1)
                 {
-                    currentSwath.rawPosDataList.Insert(0, currentSwath.rawPosDataList[0]);
+                    currentSwath.rawPosDataList.Insert(0, currentSwath.rawPosDataList[0].Clone() as PosData);
                     currentSwath.rawPosDataList[0].traceNumber = 1;
                 }
 
                 if (currentSwath.rawPosDataList[^1].traceNumber < currentSwath.numberOfTraces)
                 {
-                    currentSwath.rawPosDataList.Append(currentSwath.rawPosDataList[currentSwath.rawPosDataList.Count - 1]);
+                    currentSwath.rawPosDataList.Add(currentSwath.rawPosDataList[currentSwath.rawPosDataList.Count - 1].Clone() as PosData);
                     currentSwath.rawPosDataList.Last().traceNumber = currentSwath.numberOfTraces;
                 }
 

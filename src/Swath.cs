@@ -383,6 +383,29 @@ namespace ViewR
         }
 
         /// <summary>
+        /// Takes the imported time-stamped positions that fall within the swath's .time file and
+        /// places them on its traces.
+        /// </summary>
+        public bool LoadImportedPositions(List<PosData> importedPositions)
+        {
+            rawPosDataList = new List<PosData>();
+            if (timeFilePath == null)
+            {
+                return false;
+            }
+
+            List<TimeData> traceTimes = ReadTimeFile();
+            DateTime first = traceTimes.Min(t => t.time), last = traceTimes.Max(t => t.time);
+            PlacePositionsOnTraces(importedPositions
+                .Where(p => p.time >= first && p.time <= last)
+                .Select(p => p.Clone() as PosData)
+                .ToList(), traceTimes);
+
+            rawPosDataList.Sort((a, b) => a.traceNumber.CompareTo(b.traceNumber));
+            return rawPosDataList.Count > 0;
+        }
+
+        /// <summary>
         /// Each time-stamped position goes to the trace whose time stamp in the .time file is
         /// closest.
         /// </summary>

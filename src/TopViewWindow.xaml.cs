@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using ViewR.MapVisualisation;
+using static ViewR.TopViewFunctions;
 
 namespace ViewR
 {

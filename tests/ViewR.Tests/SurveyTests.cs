@@ -12,10 +12,7 @@ namespace ViewR.Tests
 
         private static void WriteChannel(TestData data, string name, string headerExtension, string binaryExtension, int channels, int positioning)
         {
-            data.WriteHeader(name + headerExtension, ("SAMPLES", Samples), ("FREQUENCY", 6400), ("ANTENNA", "400 MHz"),
-                ("DISTANCE INTERVAL", 0.05), ("ZERO LEVEL", 10), ("CHANNELS", channels), ("POSITIONING SYSTEM", positioning),
-                ("SOIL VELOCITY", 120), ("ANTENNA SEPARATION", 0.2));
-            data.WriteBinary(name + binaryExtension, Traces, Samples, (t, s) => 100 * t + s);
+            data.WriteChannel(name, headerExtension, binaryExtension, channels, positioning, Traces, Samples);
         }
 
         // Two fixes 19 s apart on the central meridian of zone 34, the second 0.0001 degrees (about 11.1 m) further north.

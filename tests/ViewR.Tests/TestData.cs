@@ -27,6 +27,17 @@ namespace ViewR.Tests
             return Path(name);
         }
 
+        /// <summary>
+        /// A channel header and its binary file; sample s of trace t holds 100 t + s.
+        /// </summary>
+        public void WriteChannel(string name, string headerExtension, string binaryExtension, int channels, int positioning, int traces, int samples)
+        {
+            WriteHeader(name + headerExtension, ("SAMPLES", samples), ("FREQUENCY", 6400), ("ANTENNA", "400 MHz"),
+                ("DISTANCE INTERVAL", 0.05), ("ZERO LEVEL", 10), ("CHANNELS", channels), ("POSITIONING SYSTEM", positioning),
+                ("SOIL VELOCITY", 120), ("ANTENNA SEPARATION", 0.2), ("CH_X_OFFSET", 0.1));
+            WriteBinary(name + binaryExtension, traces, samples, (t, s) => 100 * t + s);
+        }
+
         public void Dispose()
         {
             Directory.Delete(Folder, true);

@@ -18,6 +18,21 @@ namespace System.Windows
     }
 }
 
+namespace System.Windows.Media
+{
+    public struct Color
+    {
+    }
+
+    public static class ColorConverter
+    {
+        public static object ConvertFromString(string value)
+        {
+            return new Color();
+        }
+    }
+}
+
 namespace ScottPlot
 {
     public class WpfPlotViewer
