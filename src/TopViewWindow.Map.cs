@@ -142,8 +142,6 @@ namespace ViewR
             verticalScale = new TopviewVerticalScale(VerticalScaleCanvas);
 
             LoadProjectSettings();
-            _angleFilterControl.Value = GpsFilterAngle;
-            _distanceFilterControl.Value = GPSFilterDistance;
             LoadProject();
 
             Pointer_Mode_Radiobutton.IsChecked = true;
