@@ -720,13 +720,13 @@ namespace ViewR
 
         /// <summary>
         /// Recreates the side-view bitmap at one pixel per profile by one pixel per sample. Display
-        /// size comes from a ScaleTransform rather than from the bitmap itself.
-        /// topSwathViewChannelPixWidth is never assigned here, so it stays 0 unless set elsewhere
-        /// in the class.
+        /// size comes from a ScaleTransform rather than from the bitmap itself; a profile column is
+        /// as wide as the channel spacing, in traces, like a row of the top view.
         /// </summary>
         private void InitSideView()
         {
             SideSwathViewCanvas.Children.Clear();
+            topSwathViewChannelPixWidth = (float)(currentSwath.channelSeperation / currentSwath.distanceInterval);
 
             rectSideSwath = new System.Windows.Int32Rect(0, 0, this.currentSwath.numberOfProfiles, (int)(numberOfSamples));
             SideSwathViewCanvas.Height = numberOfSamples * scaleFactor;
