@@ -309,12 +309,17 @@ namespace ViewR {
         /// <summary>
         /// One-sided amplitude spectrum in dB of samples start .. start + count - 1 of each trace,
         /// clipped to the trace, with the magnitudes averaged over the traces. Bin i lies at
-        /// i * samplingFrequency / count, in the unit of the sampling frequency.
+        /// i * samplingFrequency / count, in the unit of the sampling frequency. A selection
+        /// without traces or samples gives an empty spectrum.
         /// </summary>
         public static (double[] frequencies, double[] amplitudes) CalculateAmplitudeSpectrum(List<double[]> traces, double samplingFrequency, int start, int count)
         {
-            start = Math.Clamp(start, 0, traces[0].Length);
-            count = Math.Min(count, traces[0].Length - start);
+            int length = traces.Count > 0 ? traces[0].Length : 0;
+            start = Math.Clamp(start, 0, length);
+            count = Math.Min(count, length - start);
+            if (count <= 0) {
+                return (Array.Empty<double>(), Array.Empty<double>());
+            }
             int bins = count / 2 + 1;
             double[] frequencies = new double[bins];
             double[] amplitudes = new double[bins];

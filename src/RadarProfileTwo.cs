@@ -15,7 +15,7 @@ namespace ViewR
         public string profileName;
         private int bufferWidth;
         private int bufferHeight;
-        private int firstTraceInBuffer;
+        public int firstTraceInBuffer;
         private int lastTraceInBuffer;
         private double[] bkgSum;
         private double[] bkgCount;

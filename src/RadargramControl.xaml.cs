@@ -134,12 +134,14 @@ namespace ViewR {
         }
 
         /// <summary>
-        /// The trace with its background removed, or null when the buffer does not hold it.
+        /// The trace with its background removed, or null when the buffer does not hold it. The
+        /// buffer's first trace is the profile's, set as soon as its data is loaded, since the
+        /// image may be drawn later.
         /// </summary>
         private double[] BufferedTrace(int trace)
         {
-            int column = trace - firstTraceInBuffer;
-            if (firstTraceInBuffer < 0 || column < 0 || column >= bufferWidth || radarProfile.filteredGprDataBuffer1D == null)
+            int column = trace - radarProfile.firstTraceInBuffer;
+            if (column < 0 || column >= bufferWidth || radarProfile.filteredGprDataBuffer1D == null)
             {
                 return null;
             }
@@ -213,7 +215,7 @@ namespace ViewR {
 
         /// <summary>
         /// Hands on the buffered traces the rectangle covers, whole, with the rectangle's first
-        /// sample and sample count.
+        /// sample and sample count; a rectangle without traces or samples hands on nothing.
         /// </summary>
         private void Selection_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -228,7 +230,7 @@ namespace ViewR {
                 if (data != null) selectedTraces.Add(data);
             }
 
-            if (selectedTraces.Count > 0)
+            if (selectedTraces.Count > 0 && selectionRectangle.samplediff > 0)
             {
                 SelectRectangleFinnished?.Invoke(this, (selectionRectangle.startSample + ZeroLevelRow(), selectionRectangle.samplediff, radarProfile, selectedTraces));
             }

@@ -1201,7 +1201,8 @@ namespace ViewR
                 }
 
                 // Channels are probed in order up to 63. The first missing binary or header file
-                // ends the swath, so channel numbers must be contiguous.
+                // ends the swath, so channel numbers must be contiguous. Formats whose path does
+                // not depend on the channel end it at their repeated file.
                 for (int c = ch; c < 64; c++)
                 {
                     string channelBinaryFullPath = "";
@@ -1261,7 +1262,7 @@ namespace ViewR
                     // Paths are matched against the directory listings as exact strings, so the
                     // built path must use the same separator and case as Directory.GetFiles
                     // returns.
-                    if (!iprbLookup.Contains(channelBinaryFullPath) || !iprhLookup.Contains(channelHeaderFullPath))
+                    if (!iprbLookup.Contains(channelBinaryFullPath) || !iprhLookup.Contains(channelHeaderFullPath) || swath.binaryFilePaths.Contains(channelBinaryFullPath))
                     {
                         break;
                     }
@@ -1912,7 +1913,7 @@ namespace ViewR
 
             // When loading is under way only the value is stored. The redraw happens with the next
             // load, which reads topSample.
-            topSample = Math.Clamp(newTopSample, 0, maxSampleBelowZeroLevel);
+            topSample = Math.Clamp(newTopSample, 0, maxSampleBelowZeroLevel - 1);
 
             if (!isloadingSwath && allProfilesAreloaded)
             {

@@ -34,6 +34,10 @@ namespace ViewR.Tests
             Assert.Equal(100, frequencies[peak], 9);
             // The mean of the sine and a silent trace is half the sine's 50: 20 log10(25).
             Assert.Equal(20 * Math.Log10(25), amplitudes[peak], 6);
+
+            // A click in rectangle mode selects no traces, a flat rectangle no samples.
+            Assert.Empty(RadarDataFunctions.CalculateAmplitudeSpectrum(new List<double[]>(), 1000, 10, 0).amplitudes);
+            Assert.Empty(RadarDataFunctions.CalculateAmplitudeSpectrum(new List<double[]> { sine }, 1000, 10, 0).frequencies);
         }
 
         [Fact]
