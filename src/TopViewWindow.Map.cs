@@ -46,7 +46,7 @@ namespace ViewR
         private bool displaySurfaceFeature;
         private bool displayMarkers;
         private double userChannelSpacing;
-        private double userAntennaSeperation;
+        private double userAntennaSeperation = double.NaN;
         private bool isTspProject;
         private string userUtmZoneCode;
         private bool enableTspDelayAdjustment;
@@ -142,14 +142,20 @@ namespace ViewR
             verticalScale = new TopviewVerticalScale(VerticalScaleCanvas);
 
             LoadProjectSettings();
+            LoadMlProjectFile();
             LoadProject();
+            // Without ANTENNA_SEPARATION in the settings the survey's own header gives it.
+            if (double.IsNaN(userAntennaSeperation))
+            {
+                userAntennaSeperation = swathList[0].talonAntennaSeparation;
+            }
 
             Pointer_Mode_Radiobutton.IsChecked = true;
         }
 
         /// <summary>
         /// Loads the survey with the position filters and source of the settings, and lays out the
-        /// map over the bounds of its positions.
+        /// map over the bounds of its positions. Swaths removed from the map stay removed.
         /// </summary>
         private void LoadProject()
         {
@@ -157,13 +163,20 @@ namespace ViewR
             projectName = project.projectName;
             Title = projectName;
             isTspProject = project.positioningSystem == 1;
+            List<int> excludedSwathNumbers = swathList.Where(s => !s.isIncluded).Select(s => s.SwathNumber).ToList();
             swathList = project.swathList.ToList();
             zeroString = new string('0', Regex.Match(swathList[0].swathName, @"\d+$").Length);
 
             foreach (Swath swath in swathList)
             {
+                if (excludedSwathNumbers.Contains(swath.SwathNumber))
+                {
+                    swath.Exclude();
+                }
                 swath.useImportedPosSource = useImportedPosSource;
-                if (useImportedPosSource && importedPositions != null)
+                // Imported positions carry no GPS status, so the status filter is for the others.
+                bool imported = useImportedPosSource && importedPositions != null;
+                if (imported)
                 {
                     swath.LoadImportedPositions(importedPositions);
                 }
@@ -172,7 +185,10 @@ namespace ViewR
                     continue;
                 }
 
-                Project.RunStatusFilterOnSwath(swath.rawPosDataList, GpsStatusFilterList);
+                if (!imported)
+                {
+                    Project.RunStatusFilterOnSwath(swath.rawPosDataList, GpsStatusFilterList);
+                }
                 if (GPSDistanceFilterActivated)
                 {
                     Project.RunDistanceFilterOnSwath(swath.rawPosDataList, GPSFilterDistance);
@@ -208,6 +224,24 @@ namespace ViewR
                 .SelectMany(s => s.markerList.Select(m => (s.SwathNumber, m.trace, m.sample)))
                 .ToList();
 
+            clickedSwathIndex = -1;
+            gprDataHasBeenLoaded = false;
+            CreateMap();
+            Swath_Combo_Box.ItemsSource = swathList;
+            if (displayGprData)
+            {
+                Apply();
+            }
+            UpdateStatus();
+            projectHasBeenLoaded = true;
+        }
+
+        /// <summary>
+        /// Reads the type and separation of a single-profile survey from its .mlproj file, once
+        /// when the window opens, so that a separation typed later is kept through reloads.
+        /// </summary>
+        private void LoadMlProjectFile()
+        {
             string mlProjectFile = Directory.GetFiles(pathToProjectDirectory, "*.mlproj").FirstOrDefault();
             if (mlProjectFile != null)
             {
@@ -229,17 +263,6 @@ namespace ViewR
                 }
             }
             Separation_TextBox.Text = mlProjeSeperation.ToString("0.000", CultureInfo.InvariantCulture);
-
-            clickedSwathIndex = -1;
-            gprDataHasBeenLoaded = false;
-            CreateMap();
-            Swath_Combo_Box.ItemsSource = swathList;
-            if (displayGprData)
-            {
-                Apply();
-            }
-            UpdateStatus();
-            projectHasBeenLoaded = true;
         }
 
         private void CreateMap()

@@ -445,10 +445,10 @@ namespace ViewR
                 using (FileStream SourceStream = File.OpenRead(swath.binaryFilePaths.ToArray().ElementAt(x)))
                 using (FileStream DestinationStream = File.OpenWrite(binExportPath))
                 {
-                    // Seeks past the first startTrace traces. Each trace takes (bitMode / 8) *
-                    // samples bytes. For example, startTrace 100 with 16-bit data and 512 samples
-                    // seeks to 100 * 2 * 512 = 102400.
-                    SourceStream.Seek(startTrace * (swath.bitMode / 8) * swath.samples, SeekOrigin.Begin);
+                    // Trace numbers start at 1, so this seeks past the first startTrace - 1 traces.
+                    // Each trace takes (bitMode / 8) * samples bytes. For example, startTrace 101
+                    // with 16-bit data and 512 samples seeks to 100 * 2 * 512 = 102400.
+                    SourceStream.Seek((startTrace - 1) * (swath.bitMode / 8) * swath.samples, SeekOrigin.Begin);
                     byte[] buffer = new byte[1024];
                     int bytesRead;
 
@@ -531,11 +531,12 @@ namespace ViewR
                     {
                         foreach (var surfaceFeature in swath.markerList)
                         {
-                            if (surfaceFeature.trace >= startTrace && surfaceFeature.trace <= stopTrace)
+                            // Marker traces count from 0, trace numbers from 1.
+                            if (surfaceFeature.trace >= startTrace - 1 && surfaceFeature.trace <= stopTrace - 1)
                             {
                                 // Marker traces are written relative to startTrace, so a marker on
                                 // startTrace gets 0.
-                                sw.WriteLine($"{surfaceFeature.trace - startTrace}\t{surfaceFeature.sample}\t100");
+                                sw.WriteLine($"{surfaceFeature.trace - (startTrace - 1)}\t{surfaceFeature.sample}\t100");
                             }
                         }
                         sw.Close();
@@ -602,9 +603,9 @@ namespace ViewR
 
             if (MessageBox.Show(messageString, titleString, System.Windows.MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
-                // Passes the first binary file of the current project's first swath along with the
-                // cut directory. This throws if swathList is empty.
-                var pathToSubproject = swathList.First().binaryFilePaths.First();
+                // Passes the first binary file of the cut, which is always written as .iprb,
+                // along with the cut directory.
+                var pathToSubproject = Directory.GetFiles(cutPath, "*.iprb").First();
                 mainMenu.openProject(cutPath, pathToSubproject);
             }
         }
@@ -726,11 +727,11 @@ namespace ViewR
         private void Separation_TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             var validatedNumber = ParseNumericString((sender as TextBox).Text);
-            if (validatedNumber.HasValue)
+            if (validatedNumber.HasValue && validatedNumber.Value != mlProjeSeperation)
             {
                 this.mlProjeSeperation = validatedNumber.Value;
                 // A new separation marks the project as not loaded, so it is reloaded with the new
-                // value.
+                // value when editing ends.
                 this.projectHasBeenLoaded = false;
             }
             // Marks the event handled so that it does not bubble further.
@@ -742,6 +743,10 @@ namespace ViewR
             // Rewrites the box with the last accepted value, so invalid text is reverted when
             // focus leaves.
             Separation_TextBox.Text = mlProjeSeperation.ToString("0.000", CultureInfo.InvariantCulture);
+            if (!projectHasBeenLoaded)
+            {
+                LoadProject();
+            }
         }
     }
 }
