@@ -142,7 +142,28 @@ namespace ViewR
             verticalScale = new TopviewVerticalScale(VerticalScaleCanvas);
 
             LoadProjectSettings();
-            LoadMlProjectFile();
+            // The .mlproj is read once, so that a separation typed later is kept through reloads.
+            string mlProjectFile = Directory.GetFiles(pathToProjectDirectory, "*.mlproj").FirstOrDefault();
+            if (mlProjectFile != null)
+            {
+                foreach (string line in File.ReadLines(mlProjectFile).Where(l => l.Contains(':')))
+                {
+                    string value = line.Split(':', 2)[1].Trim();
+                    switch (line.Split(':', 2)[0].Trim())
+                    {
+                        case "ML_PROJECT_TYPE":
+                            mlProjectType = value;
+                            break;
+                        case "TYPE":
+                            mlProjTypeNumber = int.Parse(value);
+                            break;
+                        case "SEPARATION":
+                            mlProjeSeperation = double.Parse(value, CultureInfo.InvariantCulture);
+                            break;
+                    }
+                }
+            }
+            Separation_TextBox.Text = mlProjeSeperation.ToString("0.000", CultureInfo.InvariantCulture);
             LoadProject();
             // Without ANTENNA_SEPARATION in the settings the survey's own header gives it.
             if (double.IsNaN(userAntennaSeperation))
@@ -234,35 +255,6 @@ namespace ViewR
             }
             UpdateStatus();
             projectHasBeenLoaded = true;
-        }
-
-        /// <summary>
-        /// Reads the type and separation of a single-profile survey from its .mlproj file, once
-        /// when the window opens, so that a separation typed later is kept through reloads.
-        /// </summary>
-        private void LoadMlProjectFile()
-        {
-            string mlProjectFile = Directory.GetFiles(pathToProjectDirectory, "*.mlproj").FirstOrDefault();
-            if (mlProjectFile != null)
-            {
-                foreach (string line in File.ReadLines(mlProjectFile).Where(l => l.Contains(':')))
-                {
-                    string value = line.Split(':', 2)[1].Trim();
-                    switch (line.Split(':', 2)[0].Trim())
-                    {
-                        case "ML_PROJECT_TYPE":
-                            mlProjectType = value;
-                            break;
-                        case "TYPE":
-                            mlProjTypeNumber = int.Parse(value);
-                            break;
-                        case "SEPARATION":
-                            mlProjeSeperation = double.Parse(value, CultureInfo.InvariantCulture);
-                            break;
-                    }
-                }
-            }
-            Separation_TextBox.Text = mlProjeSeperation.ToString("0.000", CultureInfo.InvariantCulture);
         }
 
         private void CreateMap()
