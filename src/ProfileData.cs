@@ -27,7 +27,7 @@ namespace ViewR
             string line;
             string value, property;
 
-            System.IO.StreamReader file =
+            using System.IO.StreamReader file =
             new System.IO.StreamReader(pathToHeaderFile);
 
             while ((line = file.ReadLine()) != null)

@@ -145,9 +145,9 @@ namespace ViewR
                 swath.SwathNumber = int.Parse(Regex.Match(swathName, @"\d+$").Value);
                 swath.ProjectName = projectName;
 
-                // The swath name is used as a regex without escaping, and the match runs against
-                // the full path. First throws if no header file matches.
-                string headerFilePath = projectFiles.First(s => Regex.IsMatch(s, swathName + headerFileEndingPattern));
+                // The escaped swath name must start the file name. First throws if no header file
+                // matches.
+                string headerFilePath = projectFiles.First(s => Regex.IsMatch(Path.GetFileName(s), "^" + Regex.Escape(swathName) + headerFileEndingPattern));
 
                 swath.LoadHeaderFile(headerFilePath);
 
@@ -185,7 +185,7 @@ namespace ViewR
 
                 if(isIprbNormal)
                 {
-                    string ordFile = projectFiles.FirstOrDefault(s => Regex.IsMatch(s, swathName + @"\.ord$"));
+                    string ordFile = projectFiles.FirstOrDefault(s => Regex.IsMatch(Path.GetFileName(s), "^" + Regex.Escape(swathName) + @"\.ord$"));
                     if (ordFile != null) {
                         swath.ordFilePath = ordFile;
                         swath.LoadOrdFileForSwath();
@@ -199,7 +199,7 @@ namespace ViewR
                         // invalid.
                         string[] headerFilePaths = projectFiles
                             .Where(filePath =>
-                                new Regex(swathName + headerFileEndingPattern).IsMatch(Path.GetFileName(filePath)))
+                                new Regex("^" + Regex.Escape(swathName) + headerFileEndingPattern).IsMatch(Path.GetFileName(filePath)))
                             .ToArray();
 
                         if (headerFilePaths.Count() == swath.numberOfProfiles) {
@@ -210,7 +210,7 @@ namespace ViewR
                 }
                 else if(isRadStreet)
                 {
-                    string cfbFile = projectFiles.FirstOrDefault(s => Regex.IsMatch(s, swathName + @"\.cfb$"));
+                    string cfbFile = projectFiles.FirstOrDefault(s => Regex.IsMatch(Path.GetFileName(s), "^" + Regex.Escape(swathName) + @"\.cfb$"));
                     if (cfbFile != null) {
                         swath.cfbFilePath = cfbFile;
                         swath.LoadCfbFile();
@@ -237,9 +237,9 @@ namespace ViewR
 
             selectedSwathIndex = Math.Max(0, swathList.ToList().FindIndex(s => filename.StartsWith(s.swathName + "_")));
 
-            // The whole project uses the first kept swath's positioning system. First throws if no
-            // swath passed the checks.
-            positioningSystem = swathList.First().positioningSystem;
+            // The whole project uses the first kept swath's positioning system. If no swath passed
+            // the checks, the project is empty and the system stays unknown (-1).
+            positioningSystem = swathList.FirstOrDefault()?.positioningSystem ?? -1;
         }
 
         /// <summary>
@@ -253,7 +253,7 @@ namespace ViewR
                     swath.hasValidPositioningFiles = true;
                     break;
                 case 1: // Remote GPS (*.tsp)
-                    swath.tspFilePath = projectFiles.FirstOrDefault(s => Regex.IsMatch(s, swath.swathName + @"\.tsp"));
+                    swath.tspFilePath = projectFiles.FirstOrDefault(s => Regex.IsMatch(Path.GetFileName(s), "^" + Regex.Escape(swath.swathName) + @"\.tsp"));
 
 
                     if (swath.tspFilePath != null) {
@@ -264,9 +264,9 @@ namespace ViewR
                     }
                     break;
                 case 2: // IMU - (*.gps)
-                    swath.gpsFilePath = projectFiles.FirstOrDefault(s => Regex.IsMatch(s, swath.swathName + @"\.gps"));
-                    swath.corFilePath = projectFiles.FirstOrDefault(s => Regex.IsMatch(s, swath.swathName + @"\.cor"));
-                    swath.timeFilePath = projectFiles.FirstOrDefault(s => Regex.IsMatch(s, swath.swathName + @"\.time"));
+                    swath.gpsFilePath = projectFiles.FirstOrDefault(s => Regex.IsMatch(Path.GetFileName(s), "^" + Regex.Escape(swath.swathName) + @"\.gps"));
+                    swath.corFilePath = projectFiles.FirstOrDefault(s => Regex.IsMatch(Path.GetFileName(s), "^" + Regex.Escape(swath.swathName) + @"\.cor"));
+                    swath.timeFilePath = projectFiles.FirstOrDefault(s => Regex.IsMatch(Path.GetFileName(s), "^" + Regex.Escape(swath.swathName) + @"\.time"));
 
                     // Because of the last alternative, a .cor file alone is enough, and .gps with
                     // .time is the only other combination that passes.

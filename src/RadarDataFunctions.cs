@@ -21,7 +21,7 @@ namespace ViewR {
             
 
             for (int i = 0; i < _swath.numberOfProfiles; i++) {
-                BinaryReader reader = new BinaryReader(File.Open(_swath.binaryFilePaths.ElementAt(i), FileMode.Open));
+                using BinaryReader reader = new BinaryReader(File.Open(_swath.binaryFilePaths.ElementAt(i), FileMode.Open, FileAccess.Read));
 
                 reader.BaseStream.Seek(0, SeekOrigin.Begin);
 

@@ -171,12 +171,10 @@ namespace ViewR
         {
             double sum = 0;
             double count = 0;
-            for (int t = 0; t < _profileData.numberOfTraces; t++)
+            for (int t = 1; t < _profileData.numberOfTraces; t++)
             {
                 double[] artifPreffReflTrace = new double[_profileData.numberOfSamples];
-                // The test is (t - 1) > 0, so traces 0 and 1 keep an all-zero difference and still
-                // add an RMS of zero to the average.
-                if ((t - 1) > 0)
+                if ((t - 1) >= 0)
                 {
                     for (int i = 0; i < _profileData.numberOfSamples; i++)
                     {
@@ -342,18 +340,17 @@ namespace ViewR
                 // Step 2: Subtract the DC offset from each value
                 for (int i = 0; i < _profileData.numberOfSamples; i++)
                 {
-                    _radargram[tr, i] = trace[i] - (float)dcOffset;
-
-
                     // Sum updates happen only for i between 21 and numberOfSamples - 21. The first
-                    // and last samples reuse the edge offsets, and the offset used at i was
-                    // computed from the window around i - 1.
+                    // and last samples reuse the edge offsets, and the offset used at i is
+                    // computed from the window around i.
                     if (i > headAndTailLenght && i < this._profileData.numberOfSamples - headAndTailLenght)
                     {
                         sum += trace[i + headAndTailLenght];
-                        sum -= trace[i - headAndTailLenght];
+                        sum -= trace[i - headAndTailLenght - 1];
                         dcOffset = sum / maskLength;
                     }
+
+                    _radargram[tr, i] = trace[i] - (float)dcOffset;
                 }
             }
         }
@@ -384,9 +381,6 @@ namespace ViewR
 
                 for (int i = 0; i < _profileData.numberOfSamples; i++)
                 {
-                    _radargram[tr, i] = trace[i] - (float)(dewowCorr);
-
-
                     if (i > headAndTailLenght && i < _profileData.numberOfSamples - headAndTailLenght)
                     {
                         sum = 0;
@@ -397,6 +391,8 @@ namespace ViewR
 
                         dewowCorr = sum / gausArraySum;
                     }
+
+                    _radargram[tr, i] = trace[i] - (float)(dewowCorr);
                 }
             }
 

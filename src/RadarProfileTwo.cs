@@ -166,7 +166,7 @@ namespace ViewR
         public void ReadHeaderFile()
         {
             string line;
-            StreamReader sr = new StreamReader(pathToHeaderFile);
+            using StreamReader sr = new StreamReader(pathToHeaderFile);
             while ((line = sr.ReadLine()) != null)
             {
                 var labelTxt = line.Split(":", 2)[0].Trim();
@@ -278,9 +278,10 @@ namespace ViewR
                             if (leftTarget < firstTraceInBuffer) //right shift
                             {
                                 // When scrolling toward earlier traces, bkgWidth columns of the
-                                // overlap are dropped from the move, so they are read again and
-                                // rebuild the background sums from scratch.
-                                leftLoad = leftLoad + bkgWidth;
+                                // overlap (or all of it, when it is narrower) are dropped from the
+                                // move, so they are read again and rebuild the background sums
+                                // from scratch.
+                                leftLoad = Math.Min(leftLoad + bkgWidth, rightLoad);
                                 loadToMove = rightLoad - leftLoad;
 
                                 bkgSum = new double[numberOfSamples];
@@ -526,11 +527,8 @@ namespace ViewR
             // Step 2: Subtract the DC offset from each value
             for (int i = 0; i < numberOfSamples; i++)
             {
-                filteredGprDataBuffer1D[trace * numberOfSamples + i] = rawTrace[i] - dcOffset;
-
-
-                // The mean is fully recomputed from the 41 raw samples centred 20 back, so the
-                // value written at i uses the window computed at i - 1.
+                // The mean is fully recomputed from the 41 raw samples centred on i, and the value
+                // written at i uses it.
                 if (i > headAndTailLenght && i < numberOfSamples - headAndTailLenght)
                 {
                     sum = 0;
@@ -540,6 +538,8 @@ namespace ViewR
                     }
                     dcOffset = sum / maskLength;
                 }
+
+                filteredGprDataBuffer1D[trace * numberOfSamples + i] = rawTrace[i] - dcOffset;
             }
         }
 
@@ -561,9 +561,6 @@ namespace ViewR
 
             for (int i = 0; i < numberOfSamples; i++)
             {
-                filteredGprDataBuffer1D[trace * numberOfSamples + i] = rawTrace[i] - dewowCorr;
-
-
                 if (i > headAndTailLenght && i < numberOfSamples - headAndTailLenght)
                 {
                     sum = 0;
@@ -574,6 +571,8 @@ namespace ViewR
 
                     dewowCorr = sum / gausArraySum;
                 }
+
+                filteredGprDataBuffer1D[trace * numberOfSamples + i] = rawTrace[i] - dewowCorr;
             }
         }
 
@@ -588,8 +587,8 @@ namespace ViewR
                 int traceCount = Math.Min(numberOfTracesToAnalyze, numberOfTraces);
                 var trace = new Int64[numberOfSamples];
 
-                BinaryReader br = new BinaryReader(System.IO.File.Open(pathToBinaryFile,
-                    System.IO.FileMode.Open));
+                using BinaryReader br = new BinaryReader(System.IO.File.Open(pathToBinaryFile,
+                    System.IO.FileMode.Open, System.IO.FileAccess.Read));
 
                 br.BaseStream.Seek(0, SeekOrigin.Begin);
 

@@ -433,7 +433,7 @@ public static class StoltzFKMigration
         // Hanning-fönster längs tid (kolumner)
         double[] hann = new double[numSamples];
         for (int t = 0; t < numSamples; t++)
-            hann[t] = 0.1 * (1 - Math.Cos(2.0 * Math.PI * t / (numSamples - 1)));
+            hann[t] = 0.5 * (1 - Math.Cos(2.0 * Math.PI * t / (numSamples - 1)));
 
         // Data i Complex
         Complex[,] data = new Complex[numTraces, numSamples];
@@ -751,9 +751,9 @@ public static class StoltzFKMigration
             });
         });
 
-        // The trailing 512 is passed as numOriginalSamples. Frequency step, wrap point and DC
-        // cutoff in the migration all come from it, not from numSamples.
-        ApplyMigration3Dv2(data, samplingFrequencyMHz, traceSpacingXMeters, traceSpacingYMeters, velocity_m_per_ns, 512);
+        // numSamples is passed as numOriginalSamples. Frequency step, wrap point and DC cutoff in
+        // the migration all come from it.
+        ApplyMigration3Dv2(data, samplingFrequencyMHz, traceSpacingXMeters, traceSpacingYMeters, velocity_m_per_ns, numSamples);
 
         // IFFT längs Y i parallel
         Parallel.For(0, numTracesX, i =>
@@ -869,7 +869,9 @@ public static class StoltzFKMigration
                     int iFloor = (int)Math.Floor(newF);
                     double frac = newF - iFloor;
 
-                    if (iFloor >= 0 && iFloor < numZ - 1)
+                    // Only source indices below halfSamples - 1 are used, so interpolation reads
+                    // from the positive-frequency half. Anything mapped higher is zeroed.
+                    if (iFloor >= 0 && iFloor < halfSamples - 1)
                     {
                         // linjär interpolation i frekvensled
                         Complex val1 = data[ikx, iky, iFloor];
@@ -953,7 +955,9 @@ public static class StoltzFKMigration
                     int iFloor = (int)Math.Floor(newF);
                     double frac = newF - iFloor;
 
-                    if (iFloor >= 0 && iFloor < numZ - 1)
+                    // Only source indices below halfSamples - 1 are used, so interpolation reads
+                    // from the positive-frequency half. Anything mapped higher is zeroed.
+                    if (iFloor >= 0 && iFloor < halfSamples - 1)
                     {
                         // linjär interpolation i frekvensled
                         Complex val1 = data[ikx, iky, iFloor];
@@ -1060,10 +1064,9 @@ public static class StoltzFKMigration
                     int iFloor = (int)Math.Floor(newF);
                     double frac = newF - iFloor;
 
-                    // Interpolation is allowed anywhere up to numZ - 2 so that iFloor + 1 stays in
-                    // range. Source bins at or above numOriginalSamples / 2 sit in the
-                    // negative-frequency half of an unshifted FFT, yet they are still read here.
-                    if (iFloor >= 0 && iFloor < numZ - 1)
+                    // Only source indices below halfSamples - 1 are used, so interpolation reads
+                    // from the positive-frequency half. Anything mapped higher is zeroed.
+                    if (iFloor >= 0 && iFloor < halfSamples - 1)
                     {
                         // linjär interpolation i frekvensled, viktad med fönstret
                         Complex val1 = data[ikx, iky, iFloor] * hannWindow[iFloor];
@@ -1152,7 +1155,7 @@ public static class StoltzFKMigration
         });
 
         // Migration med Stolt FK i X och Y
-        ApplyMigration3Dv3(data, samplingFrequencyMHz, traceSpacingXMeters, traceSpacingYMeters, velocity_m_per_ns, 512);
+        ApplyMigration3Dv3(data, samplingFrequencyMHz, traceSpacingXMeters, traceSpacingYMeters, velocity_m_per_ns, numSamples);
 
         // IFFT längs Y
         Parallel.For(0, numTracesX * numSamples, index =>
@@ -1270,7 +1273,7 @@ public static class StoltzFKMigration
         });
 
         // Migration med Stolt FK i X och Y
-        ApplyMigration3Dv2(data, samplingFrequencyMHz, traceSpacingXMeters, traceSpacingYMeters, velocity_m_per_ns, 512);
+        ApplyMigration3Dv2(data, samplingFrequencyMHz, traceSpacingXMeters, traceSpacingYMeters, velocity_m_per_ns, numSamples);
 
         // IFFT längs Y
         Parallel.For(0, numTracesX, i =>
@@ -1380,7 +1383,7 @@ public static class StoltzFKMigration
         }
 
         // Migration med Stolt FK i X och Y
-        ApplyMigration3Dv2(data, samplingFrequencyMHz, traceSpacingXMeters, traceSpacingYMeters, velocity_m_per_ns, 512);
+        ApplyMigration3Dv2(data, samplingFrequencyMHz, traceSpacingXMeters, traceSpacingYMeters, velocity_m_per_ns, numSamples);
 
         // IFFT längs Y
         for (int i = 0; i < numTracesX; i++)
@@ -1455,7 +1458,9 @@ public static class StoltzFKMigration
                 // FFT av trace
                 Fourier.Forward(timeTrace, FourierOptions.NoScaling);
 
-                // Hilbert: nollställ negativa frekvenser
+                // Hilbert: dubbla positiva frekvenser, nollställ negativa
+                for (int f = 1; f < (numSamples + 1) / 2; f++)
+                    timeTrace[f] *= 2;
                 if (numSamples % 2 == 0)
                 {
                     timeTrace[numSamples / 2] = Complex.Zero; // Nyquist
@@ -1478,7 +1483,8 @@ public static class StoltzFKMigration
                 {
                     double re = timeTrace[t].Real;
                     double im = timeTrace[t].Imaginary;
-                    double envelope = Math.Sqrt(re * re + im * im);
+                    // The unscaled inverse leaves a factor of numSamples.
+                    double envelope = Math.Sqrt(re * re + im * im) / numSamples;
                     hilbert[x, y, t] = (float)envelope;
                 }
             }

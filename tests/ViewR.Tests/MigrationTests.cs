@@ -42,6 +42,40 @@ namespace ViewR.Tests
             var output = StoltzFKMigration.MigrateWithFFT(input, 1000, dx, v);
 
             Assert.True(ApexShare(output, apex) > 2 * ApexShare(input, apex));
+
+            // A volume one trace wide in y migrates as the section does, whatever its length.
+            var volume = new float[traces, 1, samples];
+            var hasData = new bool[traces, 1];
+            for (int i = 0; i < traces; i++)
+            {
+                hasData[i, 0] = true;
+                for (int j = 0; j < samples; j++)
+                    volume[i, 0, j] = input[i, j];
+            }
+            foreach (var migrated in new[]
+            {
+                StoltzFKMigration.Migrate3DWithFFT(volume, 1000, dx, dx, v),
+                StoltzFKMigration.Migrate3DWithFFT_Safe(volume, hasData, 1000, dx, dx, v),
+                StoltzFKMigration.Migrate3DWithFFT_Safe_NoParallel(volume, hasData, 1000, dx, dx, v)
+            })
+            {
+                for (int i = 0; i < traces; i++)
+                    for (int j = 0; j < samples; j++)
+                        Assert.Equal(output[i, j], migrated[i, 0, j], 4);
+            }
+        }
+
+        [Fact]
+        public void HilbertEnvelopeOfACosineIsItsAmplitude()
+        {
+            var cosine = new float[1, 1, 64];
+            for (int t = 0; t < 64; t++)
+                cosine[0, 0, t] = (float)(3 * Math.Cos(2 * Math.PI * 5 * t / 64));
+
+            var envelope = StoltzFKMigration.HilbertTransform3D(cosine);
+
+            for (int t = 0; t < 64; t++)
+                Assert.Equal(3, envelope[0, 0, t], 4);
         }
 
         private static double ApexShare(float[,] data, int apex)

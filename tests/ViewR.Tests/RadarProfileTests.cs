@@ -28,6 +28,13 @@ namespace ViewR.Tests
             Assert.True(profile.Filter(true, false, true, false, false));
             // Equal traces leave nothing once the background is removed.
             Assert.All(profile.MeanAmplitude, a => Assert.InRange(a, 0, 1e-3));
+
+            // On a ramp the sliding DC filter takes away the mean of the 41 samples around each
+            // sample, which is the sample itself.
+            profileData.pathToBinaryFile = data.WriteBinary("ramp.iprb", 30, 64, (t, s) => 10 * s);
+            Assert.True(profile.Read());
+            Assert.True(profile.Filter(false, false, false, true, false));
+            Assert.Equal(0, profile.Radargram[5, 30], 3);
         }
     }
 }

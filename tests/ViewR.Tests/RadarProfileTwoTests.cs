@@ -81,6 +81,15 @@ namespace ViewR.Tests
 
             profile.LoadDataToBuffer(4, 12, true, new Filterparameters());
             Assert.Equal(0, Buffered(profile, 0, 20));
+
+            // Back toward earlier traces with background removal: an overlap narrower than the
+            // background width is read again with the rest.
+            data.WriteBinary("p_0001_0.iprb", 12, Samples, Sample);
+            profile.Init(8, 4, false);
+            var background = new Filterparameters { backgroundRemovalEnabled = true };
+            profile.LoadDataToBuffer(6, 14, true, background);
+            profile.LoadDataToBuffer(0, 8, false, background);
+            Assert.Equal(Math.Round(Sample(0, 20)), Buffered(profile, 0, 20));
         }
     }
 }

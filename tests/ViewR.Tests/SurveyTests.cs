@@ -68,6 +68,10 @@ namespace ViewR.Tests
 
             project.calculateBounds();
             Assert.Equal("34V", project.utmZoneForProject);
+
+            // Without any position file no swath is kept, and the project is empty.
+            File.Delete(data.Path("SURVEY_0001.cor"));
+            Assert.Empty(new Project(data.Path("SURVEY_0002_A02.iprb")).swathList);
         }
 
         [Theory]
