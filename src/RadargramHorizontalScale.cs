@@ -75,9 +75,8 @@ namespace ViewR
       double i = Math.Round(_left / tmp) * tmp;
       while (i < _right)
       {
-        // Abs folds a tick before _left to the right of start, so the first label can land one
-        // step off.
-        var xxx = Math.Abs(i - _left);
+        // A tick before _left lands to the left of start.
+        var xxx = i - _left;
         var xxx2 = start + (xxx / _pixwh) * _horizontalScaleFactor;
 
         var c1 = new Line

@@ -61,9 +61,8 @@ namespace ViewR
       };
       canvas.Children.Add(c);
 
-      // p is a sample index while canvas.Height is in pixels; with a scale factor above 1 ticks
-      // continue beyond the visible area.
-      while (p < canvas.Height)
+      // p is a sample index, so it is scaled to pixels before it is compared with canvas.Height.
+      while (p * _verticalScaleFactor < canvas.Height)
       {
         var l = new Line
         {

@@ -217,8 +217,9 @@ namespace ViewR
                     return tickValue;
                 }
             }
-            // Fallback when even a step of 1000 is too tight. Labels may then overlap.
-            return 0.1;
+            // Fallback when even a step of 1000 is too tight: the coarsest step. Labels may then
+            // overlap.
+            return _stepSet[^1];
         }
 
         private void DrawLine(DrawingContext dc, double y, Pen pen)

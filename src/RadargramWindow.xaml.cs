@@ -194,7 +194,7 @@ namespace ViewR
                     if (match.Success)
                     {
                         projectName = match.Groups[1].Value;
-                        int swathNumber = int.Parse(match.Groups[2].Value);
+                        currentSwathNumber = int.Parse(match.Groups[2].Value);
                         int prifileNumber = int.Parse(match.Groups[3].Value);
                         currentProfileIndex = 0;
                     }
@@ -1461,7 +1461,6 @@ namespace ViewR
 
             LoadRadargram();
 
-            isloadingSwath = false;
             if(topViewWindow != null)
             {
                 topViewWindow.SetCursorPosition(currentSwathIndex, currentProfileIndex, currentTraceIndex);
@@ -1573,8 +1572,8 @@ namespace ViewR
         }
 
         /// <summary>
-        /// Guards against starting a second swath load while one is under way. LoadSwath clears it
-        /// after setup and worker completion clears it again.
+        /// Guards against starting a second swath load while one is under way. Worker completion
+        /// clears it.
         /// </summary>
         bool isloadingSwath = false;
         private void NextSwathButton_Click(object sender, RoutedEventArgs e)

@@ -1246,9 +1246,9 @@ namespace ViewR
 
                 });
 
-                // InvokeAsync with an async lambda only waits until the first await inside
-                // DrawRadargramAsync, not until the whole draw has finished.
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                // InvokeAsync with an async lambda gives back the draw's task, which is awaited
+                // too, so the whole draw finishes first.
+                await await Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     await radargramControllers[0].DrawRadargramAsync(leftTarget);
                 });
@@ -1292,7 +1292,7 @@ namespace ViewR
                     await Task.WhenAll(tasks);
 
                     // and draw them:
-                    await Application.Current.Dispatcher.InvokeAsync(async () =>
+                    await await Application.Current.Dispatcher.InvokeAsync(async () =>
                     {
                         await this.TopSwathViewControl.DrawTopSwathAsync(clickedRadargramControl.clickedSampleBelowZeroLevel, gainArray, leftTarget);
 
@@ -1313,14 +1313,14 @@ namespace ViewR
                 {
                     semaphore?.Dispose();
                 }
+
+                // The buffer bounds are recorded only when the load succeeds, so a failed range is
+                // loaded again.
+                firstTraceInBuffer = leftTarget;
+                lastTraceInBuffer = rightTarget;
             }
             finally
             {
-                // The buffer bounds are updated in finally, so they are recorded even when a load
-                // throws. LoadDataForAllProfiles then treats the failed range as loaded.
-                firstTraceInBuffer = leftTarget;
-                lastTraceInBuffer = rightTarget;
-
                 UpdateTopSwathView();
                 isLoading = false;
 

@@ -195,8 +195,6 @@ namespace ViewR
         /// </summary>
         public async Task DrawTopSwathAsync(int currentSample, double[] displayFilterMutliplier, int leftTarget)
         {
-            firstTraceInBuffer = leftTarget;
-
             var computedRadargramPixels  = await Task.Run(() =>
             {
                 byte[] displayDataArray = new byte[bufferWidth * swath.numberOfProfiles];
@@ -250,8 +248,9 @@ namespace ViewR
                 wbitmapTopSwathView.WritePixels(rectSwath, computedRadargramPixels, bufferWidth, 0);
             });
 
-            // The image moves to the new buffer start only after its pixels are written, so the
-            // old picture is not shown at the new offset.
+            // The buffer start, which also places the image and the cursor, changes only after
+            // the pixels are written, so the old picture is not shown at the new offset.
+            firstTraceInBuffer = leftTarget;
             Canvas.SetLeft(topSwathViewImage, leftTarget * scaleFactor);
         }
     }

@@ -171,7 +171,7 @@ namespace ViewR
         {
             if (File.Exists(pathToProjectDirectory + "/projectSettings.txt"))
             {
-                StreamReader sr = new StreamReader(pathToProjectDirectory + "/projectSettings.txt");
+                using StreamReader sr = new StreamReader(pathToProjectDirectory + "/projectSettings.txt");
                 // Clears the list and all checkboxes first, so only the GPS_STATUS lines in the
                 // file decide the selection.
                 GpsStatusFilterList.Clear();
@@ -565,6 +565,15 @@ namespace ViewR
 
         private void Worker_Cut_Completed(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A failed cut is reported as such, and nothing is written or registered for it.
+            if (e.Error != null)
+            {
+                loadingWindow.Close();
+                loading = false;
+                MessageBox.Show("Cut failed:\n" + e.Error.Message, "Cut failed");
+                return;
+            }
+
             if (subprojectData == null)
             {
                 subprojectData = new SubprojectData();
