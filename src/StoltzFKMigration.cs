@@ -1213,7 +1213,7 @@ public static class StoltzFKMigration
         return input;
     }
 
-    public static float[,,] Migrate3DWithFFT_Safe0ld(
+    public static float[,,] Migrate3DWithFFT_SafeOld(
     float[,,] input,
     bool[,] hasData,
     double samplingFrequencyMHz,
