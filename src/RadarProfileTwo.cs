@@ -88,7 +88,7 @@ namespace ViewR
         private int bitMode = 16;
 
 
-        private int realNumberOfTracesÍnBinaryFile;
+        private int realNumberOfTracesInBinaryFile;
 
         private int lastShift;
 
@@ -217,10 +217,10 @@ namespace ViewR
             // The trace count is taken from the file size. For example, 1,048,576 bytes with 512
             // samples in 16-bit mode gives 1024 traces, and any incomplete trailing trace is
             // dropped.
-            realNumberOfTracesÍnBinaryFile = (int)(lengthInBytes / (numberOfSamples * (bitMode / 8)));
-            if (numberOfTraces != realNumberOfTracesÍnBinaryFile)
+            realNumberOfTracesInBinaryFile = (int)(lengthInBytes / (numberOfSamples * (bitMode / 8)));
+            if (numberOfTraces != realNumberOfTracesInBinaryFile)
             {
-                numberOfTraces = realNumberOfTracesÍnBinaryFile;
+                numberOfTraces = realNumberOfTracesInBinaryFile;
             }
         }
 
