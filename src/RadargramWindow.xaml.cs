@@ -116,7 +116,7 @@ namespace ViewR
         double[]? avgTraceAll;
         private readonly bool autoGainArrayWasLoaded = false;
         private bool syncWithTopView = false;
-        private int verlicalScaleMode = 0;
+        private int verlicalScaleMode = RadargramVerticalScale.MODE_DEPTH;
         private bool autoGain = true;
         private SelectionRectangle _selectionRectangle;
         private Point oldMousePosition, oldScrollOffset;
@@ -2513,22 +2513,21 @@ namespace ViewR
         }
         private void VerticalScale_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            // Double-clicking cycles the scale between mode 0 (depth in m) and mode 1 (time in
-            // ns).
+            // Double-clicking cycles the scale between depth in m and time in ns.
             verlicalScaleMode++;
-            if (verlicalScaleMode > 1)
+            if (verlicalScaleMode > RadargramVerticalScale.MODE_TIME)
             {
-                verlicalScaleMode = 0;
+                verlicalScaleMode = RadargramVerticalScale.MODE_DEPTH;
             }
 
             DrawScales();
 
             switch (verlicalScaleMode)
             {
-                case 0: // depth [m]
+                case RadargramVerticalScale.MODE_DEPTH:
                     vertical_scale_unit_label.Content = "[m]";
                     break;
-                case 1: // time [ns] one way
+                case RadargramVerticalScale.MODE_TIME: // one way
                     vertical_scale_unit_label.Content = "[ns]";
                     break;
                 default:
