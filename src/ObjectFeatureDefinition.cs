@@ -40,8 +40,7 @@ namespace ViewR
                 byte[] byteArray = new byte[newDefintion.SymbolCode.Length / 2];
                 for (var j = 0; j < byteArray.Length; j++)
                     byteArray[j] = Convert.ToByte(newDefintion.SymbolCode.Substring(j * 2, 2), 16);
-                var stringValue = System.Text.Encoding.UTF8.GetString(byteArray);
-                newDefintion.Character = stringValue;
+                newDefintion.Character = System.Text.Encoding.UTF8.GetString(byteArray);
                 objectFeatureList.Add(newDefintion);
             }
         }

@@ -38,7 +38,7 @@ namespace ViewR {
                             case 32:
                                 // 32-bit samples are divided by 65536 to bring them to the 16-bit
                                 // range. Other bit modes reuse the last sample value.
-                                sample = (int) reader.ReadInt32() / 65536;
+                                sample = reader.ReadInt32() / 65536;
                                 break;
                             default:
                                 break;
@@ -222,7 +222,7 @@ namespace ViewR {
                 return 0;
             }
 
-            double timeMetre = 1 / _smpFreq * (double) _sample + zeroOffset;
+            double timeMetre = 1 / _smpFreq * _sample + zeroOffset;
             return Math.Sqrt(((_soilV * timeMetre) / 2 * ((_soilV * timeMetre) / 2)) - (_antennaSep / 2) * (_antennaSep / 2));
         }
 

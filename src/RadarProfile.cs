@@ -88,7 +88,7 @@ namespace ViewR
                         v = value / 65536.0f; //временная коррекция
                     }
 
-                    _radargram[i, j] = (float)(v);
+                    _radargram[i, j] = v;
                 }
             }
             return true;
@@ -191,8 +191,7 @@ namespace ViewR
             }
 
 
-            var RMSnoiceLevel = sum / count;
-            estimatedRMSnoiceLevel = RMSnoiceLevel;
+            estimatedRMSnoiceLevel = sum / count;
 
         }
 

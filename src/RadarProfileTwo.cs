@@ -117,11 +117,6 @@ namespace ViewR
                 pathToHeaderFile = null;
             }
 
-            if (pathToBinaryFile != null)
-            {
-                var fileLegth = new FileInfo(pathToBinaryFile).Length;
-            }
-
 
             return pathToHeaderFile != null
                 && pathToBinaryFile != null
@@ -196,7 +191,7 @@ namespace ViewR
                     case "ANTENNAS":
                         // Only the first word of the value is parsed, so a trailing unit is
                         // ignored.
-                        antennaFrequency = (int)int.Parse(valueTxt.Split(" ")[0]);
+                        antennaFrequency = int.Parse(valueTxt.Split(" ")[0]);
                         break;
                     case "RUNS":
                         runs = int.Parse(valueTxt);

@@ -728,7 +728,7 @@ namespace ViewR
             SideSwathViewCanvas.Children.Clear();
             topSwathViewChannelPixWidth = (float)(currentSwath.channelSeperation / currentSwath.distanceInterval);
 
-            rectSideSwath = new System.Windows.Int32Rect(0, 0, this.currentSwath.numberOfProfiles, (int)(numberOfSamples));
+            rectSideSwath = new System.Windows.Int32Rect(0, 0, this.currentSwath.numberOfProfiles, numberOfSamples);
             SideSwathViewCanvas.Height = numberOfSamples * scaleFactor;
             SideSwathViewCanvas.Width = this.currentSwath.numberOfProfiles * scaleFactor * this.topSwathViewChannelPixWidth;
             this.wbitmapSideSwathView = new WriteableBitmap(this.currentSwath.numberOfProfiles, numberOfSamples, 96.0, 96.0, PixelFormats.Gray8, null);

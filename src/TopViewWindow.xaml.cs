@@ -329,7 +329,7 @@ namespace ViewR
         {
             return new Point()
             {
-                Y = ((double)bHeight - (p.Y / zoom)) * pixWxH + utmXStart,
+                Y = (bHeight - (p.Y / zoom)) * pixWxH + utmXStart,
                 X = (p.X / zoom) * pixWxH + utmYStart
             };
         }
