@@ -88,43 +88,43 @@ namespace ViewR {
 
                 int filterOffset = (filterLength - 1) / 2;
 
-                LinkedList<float> laten = new LinkedList<float>();
+                LinkedList<float> window = new LinkedList<float>();
 
                 // The window holds samples i-offset through i+offset, and it is slid forward at
                 // the end of each step.
                 for (int i = 0; i < filterLength; i++) {
-                    laten.AddLast(_trace[i]);
+                    window.AddLast(_trace[i]);
                 }
 
                 int localMinimumsFound = 0;
 
                 for (int i = filterOffset; i < _trace.Length - filterOffset - 1; i++) {
                     int middleIndex = filterOffset;
-                    bool localMinMum = false;
+                    bool isLocalMinimum = false;
                     if (_trace[i] < 0) {
 
                         for (int j = 0; j < filterLength; j++) {
                             if (j != middleIndex) {
-                                if (laten.ElementAt(middleIndex) < laten.ElementAt(j)) {
-                                    localMinMum = true;
+                                if (window.ElementAt(middleIndex) < window.ElementAt(j)) {
+                                    isLocalMinimum = true;
                                 }
                                 else {
-                                    localMinMum = false;
+                                    isLocalMinimum = false;
                                     break;
                                 }
                             }
                         }
-                        if (localMinMum) {
+                        if (isLocalMinimum) {
                             localMinimumsFound++;
                         }
 
-                        if (localMinMum && Math.Abs(_trace[i]) > threshold) {
+                        if (isLocalMinimum && Math.Abs(_trace[i]) > threshold) {
                             zeroStart = i;
                             break;
                         }
                     }
-                    laten.RemoveFirst();
-                    laten.AddLast(_trace[i + filterOffset + 1]);
+                    window.RemoveFirst();
+                    window.AddLast(_trace[i + filterOffset + 1]);
                 }
             }
 
