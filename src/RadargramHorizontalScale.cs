@@ -44,85 +44,85 @@ namespace ViewR
 
       // Measures the widest label (the stop value) to learn how much distance one label covers on
       // screen.
-      var j = new TextBlock()
+      var referenceLabel = new TextBlock()
       {
         HorizontalAlignment = HorizontalAlignment.Right,
         Text = ((int)_right).ToString(CultureInfo.InvariantCulture),
         Foreground = new SolidColorBrush(Colors.Black),
         FontSize = 16.0
       };
-      j.Measure(new Size());
-      j.Arrange(new Rect());
+      referenceLabel.Measure(new Size());
+      referenceLabel.Arrange(new Rect());
 
       // Label width turned back into distance units; the tick step must exceed twice this so
       // labels never overlap.
-      var mm = j.ActualWidth / _horizontalScaleFactor * _pixwh;
-      var ll = new List<double> { 1, 5, 10, 50, 100, 500, 1000, 5000, 10000 };
+      var labelWidthInUnits = referenceLabel.ActualWidth / _horizontalScaleFactor * _pixwh;
+      var tickSteps = new List<double> { 1, 5, 10, 50, 100, 500, 1000, 5000, 10000 };
 
-      double tmp = 1;
-      // Picks the smallest step from the list above 2*mm; if none qualifies the step stays 1.
-      foreach (var t in ll)
+      double tickStep = 1;
+      // Picks the smallest step from the list above 2 * labelWidthInUnits; if none qualifies the step stays 1.
+      foreach (var step in tickSteps)
       {
-        if (t > 2 * mm)
+        if (step > 2 * labelWidthInUnits)
         {
-          tmp = t;
+          tickStep = step;
           break;
         }
       }
 
       // First tick snaps to the nearest multiple of the step, which may lie slightly left of
       // _left.
-      double i = Math.Round(_left / tmp) * tmp;
-      while (i < _right)
+      double tickValue = Math.Round(_left / tickStep) * tickStep;
+      while (tickValue < _right)
       {
         // A tick before _left lands to the left of start.
-        var xxx = i - _left;
-        var xxx2 = start + (xxx / _pixwh) * _horizontalScaleFactor;
+        var distanceFromStart = tickValue - _left;
+        var tickX = start + (distanceFromStart / _pixwh) * _horizontalScaleFactor;
 
-        var c1 = new Line
+        var tick = new Line
         {
           Tag = "DepthLine",
           StrokeThickness = 2.0,
           Stroke = Brushes.Black,
-          X1 = xxx2,
-          X2 = xxx2,
+          X1 = tickX,
+          X2 = tickX,
           Y1 = _scaleCanvas.Height / 1.25,
           Y2 = _scaleCanvas.Height,
         };
-        _scaleCanvas.Children.Add(c1);
+        _scaleCanvas.Children.Add(tick);
 
         if (_showTopTics)
         {
-          var c5 = new Line
+          var topTick = new Line
           {
             Tag = "DepthLine",
             StrokeThickness = 2.0,
             Stroke = Brushes.Black,
-            X1 = xxx2,
-            X2 = xxx2,
+            X1 = tickX,
+            X2 = tickX,
             Y1 = 0.0,
-            Y2 = (_scaleCanvas.Height - j.ActualHeight) / 2.0,
+            Y2 = (_scaleCanvas.Height - referenceLabel.ActualHeight) / 2.0,
           };
-          _scaleCanvas.Children.Add(c5);
+          _scaleCanvas.Children.Add(topTick);
         }
 
-        var b = new TextBlock()
+        var label = new TextBlock()
         {
           HorizontalAlignment = HorizontalAlignment.Right,
-          Text = ((int)i).ToString(CultureInfo.InvariantCulture),
+          Text = ((int)tickValue).ToString(CultureInfo.InvariantCulture),
           Foreground = new SolidColorBrush(Colors.Black),
           FontSize = 16.0
         };
-        _scaleCanvas.Children.Add(b);
+        _scaleCanvas.Children.Add(label);
 
-        b.Measure(new Size());
-        b.Arrange(new Rect());
-        var at = (int)(b.ActualWidth / 2.0);
-        Canvas.SetLeft(b, xxx2 - at);
+        label.Measure(new Size());
+        label.Arrange(new Rect());
+        var halfLabelWidth = (int)(label.ActualWidth / 2.0);
+        Canvas.SetLeft(label, tickX - halfLabelWidth);
         // Vertical placement uses the reference label height so all labels share one baseline.
-        Canvas.SetTop(b, (_scaleCanvas.Height / 2.0) - (j.ActualHeight / 2.0));
+        Canvas.SetTop(label, (_scaleCanvas.Height / 2.0) - (referenceLabel.ActualHeight / 2.0));
 
-        i += tmp;
+        tickValue += tickStep;
       }
     }
   }

@@ -22,28 +22,28 @@ namespace ViewR
     {
       canvas.Children.Clear();
 
-      var t = new TextBlock()
+      var label = new TextBlock()
       {
         HorizontalAlignment = HorizontalAlignment.Right,
-        Text = ((double)((_numberOfChannels - 1.0) * _channelSeparation)).ToString("0.00", CultureInfo.InvariantCulture) + " m",
+        Text = ((_numberOfChannels - 1.0) * _channelSeparation).ToString("0.00", CultureInfo.InvariantCulture) + " m",
         Foreground = new SolidColorBrush(Colors.Black),
         FontSize = 16.0,
 
         RenderTransform = new RotateTransform(-90.0, 0.5, 0.5)
       };
-      t.Measure(new Size());
-      t.Arrange(new Rect());
+      label.Measure(new Size());
+      label.Arrange(new Rect());
 
       // After the -90 degree rotation the text width runs vertically, so half of it centres the
       // label.
-      var tt = (int)(t.ActualWidth / 2.0);
+      var halfLabelWidth = (int)(label.ActualWidth / 2.0);
 
       // The label is shown only if it fits within the channel band height (channels * scale
       // factor).
-      if (tt * 2 < (_numberOfChannels * _verticalScaleFactor))
+      if (halfLabelWidth * 2 < (_numberOfChannels * _verticalScaleFactor))
       {
-        canvas.Children.Add(t);
-        Canvas.SetTop(t, (_numberOfChannels * _verticalScaleFactor / 2.0) + tt);
+        canvas.Children.Add(label);
+        Canvas.SetTop(label, (_numberOfChannels * _verticalScaleFactor / 2.0) + halfLabelWidth);
       }
     }
   }

@@ -28,27 +28,27 @@ namespace ViewR
       const string format = "0";
       // Reference text used only for its height, which fixes the label column's horizontal
       // position.
-      var t = new TextBlock()
+      var referenceText = new TextBlock()
       {
         HorizontalAlignment = HorizontalAlignment.Right,
         Text = ((int)10000.0).ToString("0.00", CultureInfo.InvariantCulture),
         Foreground = new SolidColorBrush(Colors.Black),
         FontSize = 16.0,
       };
-      t.Measure(new Size());
-      t.Arrange(new Rect());
+      referenceText.Measure(new Size());
+      referenceText.Arrange(new Rect());
 
       canvas.Children.Clear();
       canvas.Height = _height;
 
-      int ZL = _zeroLevelSample;
+      int zeroLevel = _zeroLevelSample;
       // With automatic zero level the scale starts at sample 0 instead of the given sample.
-      if (autoZeroLevel) ZL = 0;
+      if (autoZeroLevel) zeroLevel = 0;
 
-      var p = ZL;
-      int k = 0;
+      var sample = zeroLevel;
+      int tickValue = 0;
 
-      var c = new Line
+      var zeroLine = new Line
       {
         Tag = "DepthLine",
         StrokeThickness = 5.0,
@@ -56,57 +56,57 @@ namespace ViewR
 
         X1 = canvas.Width / 1.75,
         X2 = canvas.Width,
-        Y1 = p * _verticalScaleFactor,
-        Y2 = p * _verticalScaleFactor
+        Y1 = sample * _verticalScaleFactor,
+        Y2 = sample * _verticalScaleFactor
       };
-      canvas.Children.Add(c);
+      canvas.Children.Add(zeroLine);
 
-      // p is a sample index, so it is scaled to pixels before it is compared with canvas.Height.
-      while (p * _verticalScaleFactor < canvas.Height)
+      // sample is a sample index, so it is scaled to pixels before it is compared with canvas.Height.
+      while (sample * _verticalScaleFactor < canvas.Height)
       {
-        var l = new Line
+        var tick = new Line
         {
           Tag = "DepthLine",
           StrokeThickness = 2.0,
           Stroke = Brushes.Black,
           X1 = canvas.Width / 1.25,
           X2 = canvas.Width,
-          Y1 = p * _verticalScaleFactor,
-          Y2 = p * _verticalScaleFactor
+          Y1 = sample * _verticalScaleFactor,
+          Y2 = sample * _verticalScaleFactor
         };
-        canvas.Children.Add(l);
+        canvas.Children.Add(tick);
 
         // No label at sample 0, where a rotated label would be clipped.
-        if (p > 0)
+        if (sample > 0)
         {
-          var t2 = new TextBlock()
+          var label = new TextBlock()
           {
             HorizontalAlignment = HorizontalAlignment.Right,
-            Text = k.ToString(format, CultureInfo.InvariantCulture),
+            Text = tickValue.ToString(format, CultureInfo.InvariantCulture),
             Foreground = new SolidColorBrush(Colors.Black),
             FontSize = 16.0,
             RenderTransform = new RotateTransform(-90.0, 0.5, 0.5)
           };
-          canvas.Children.Add(t2);
+          canvas.Children.Add(label);
 
-          t2.Measure(new Size());
-          t2.Arrange(new Rect());
-          var at = (int)(t2.ActualWidth / 2.0);
-          Canvas.SetTop(t2, (p * _verticalScaleFactor) + at);
-          Canvas.SetLeft(t2, (canvas.Width / 2.0) - (t.ActualHeight / 2.0));
+          label.Measure(new Size());
+          label.Arrange(new Rect());
+          var halfLabelWidth = (int)(label.ActualWidth / 2.0);
+          Canvas.SetTop(label, (sample * _verticalScaleFactor) + halfLabelWidth);
+          Canvas.SetLeft(label, (canvas.Width / 2.0) - (referenceText.ActualHeight / 2.0));
         }
 
-        // Any mode other than depth or time leaves p unchanged, so the loop never ends.
+        // Any mode other than depth or time leaves sample unchanged, so the loop never ends.
         switch (_mode)
         {
           case MODE_DEPTH:
-            k++;
-            p = RadarDataFunctions.CalculateSampleFromDepth(k, _antennaSeperation, _soilVelocity, _sampleFrequency) + ZL;
+            tickValue++;
+            sample = RadarDataFunctions.CalculateSampleFromDepth(tickValue, _antennaSeperation, _soilVelocity, _sampleFrequency) + zeroLevel;
             break;
 
           case MODE_TIME:
-            k += 10;
-            p = RadarDataFunctions.CalculateSampleFromTime(k, _sampleFrequency) + ZL;
+            tickValue += 10;
+            sample = RadarDataFunctions.CalculateSampleFromTime(tickValue, _sampleFrequency) + zeroLevel;
             break;
         }
       }
