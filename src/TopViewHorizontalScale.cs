@@ -33,19 +33,19 @@ namespace ViewR
         /// Clears and redraws the whole scale. When this canvas is wider than the plan view, the
         /// ticks shift right by half the difference so they line up with the centred view.
         /// </summary>
-        public void Draw(double _width, double _topCanvasWidth, double _verticalScaleFactor)
+        public void Draw(double _width, double _topCanvasWidth, double _horizontalScaleFactor)
         {
             canvas.Children.Clear();
             canvas.Width = _width;
-            double verticalOffset = 0;
+            double horizontalOffset = 0;
 
             var widthDiff = _width - _topCanvasWidth;
             if (widthDiff > 0)
             {
-                verticalOffset = widthDiff / 2;
+                horizontalOffset = widthDiff / 2;
             }
 
-            double img_vali = verticalOffset + 0;
+            double startX = horizontalOffset;
             // Labels fall on whole numbers. The first label is measured only to get a text width
             // for spacing ticks.
             double floorLeft = Math.Round(left);
@@ -61,16 +61,16 @@ namespace ViewR
             txt.Arrange(new Rect());
 
             double lastLineX = 0.0;
-            for (var dip = 0; dip < range; dip++)
+            for (var step = 0; step < range; step++)
             {
                 // Only whole values to the right of the start are drawn, so the start itself never
                 // gets a tick.
-                if (floorLeft + dip > left)
+                if (floorLeft + step > left)
                 {
-                    var x = Math.Abs((floorLeft + dip) - left);
+                    var distanceFromStart = Math.Abs((floorLeft + step) - left);
                     // Example: start 10.4, pixwh 0.5, factor 1 puts value 11 at 0.6 / 0.5 = 1.2
                     // pixels past the offset.
-                    var realX = img_vali + x / pixwh * _verticalScaleFactor;
+                    var realX = startX + distanceFromStart / pixwh * _horizontalScaleFactor;
 
                     // A tick is skipped unless it is more than three label widths past the last
                     // one drawn, so labels never overlap.
@@ -93,7 +93,7 @@ namespace ViewR
                         TextBlock text = new()
                         {
                             HorizontalAlignment = HorizontalAlignment.Center,
-                            Text = (floorLeft + dip).ToString(CultureInfo.InvariantCulture),
+                            Text = (floorLeft + step).ToString(CultureInfo.InvariantCulture),
                             Foreground = new SolidColorBrush(Colors.Black),
                             FontSize = 16,
                         };

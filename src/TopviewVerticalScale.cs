@@ -37,43 +37,43 @@ namespace ViewR
             canvas.Children.Clear();
             canvas.Height = _height;
 
-            double horizontalOffset = 0;
+            double verticalOffset = 0;
 
             var heightDiff = _height - _topCanvasHeight;
             if (heightDiff > 0)
             {
-                horizontalOffset = heightDiff / 2;
+                verticalOffset = heightDiff / 2;
             }
 
             // Value positions are measured upward from here, the bottom edge of the plan view plus
             // half any extra height.
-            double img_vali = horizontalOffset + _topCanvasHeight;
+            double startY = verticalOffset + _topCanvasHeight;
             double floorBottom = Math.Round(bottom);
 
-            var s = new TextBlock
+            var txt = new TextBlock
             {
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Text = floorBottom.ToString(CultureInfo.InvariantCulture),
                 Foreground = new SolidColorBrush(Colors.Black),
                 FontSize = 16,
             };
-            s.Measure(new Size());
-            s.Arrange(new Rect());
+            txt.Measure(new Size());
+            txt.Arrange(new Rect());
 
             // Starts far below any tick so the first qualifying one is always drawn.
             double lastLineY = 1000000.0;
-            for (var dip = 0; dip < range; dip++)
+            for (var step = 0; step < range; step++)
             {
-                if (floorBottom + dip > bottom)
+                if (floorBottom + step > bottom)
                 {
-                    var x = Math.Abs((floorBottom + dip) - bottom);
+                    var distanceFromStart = Math.Abs((floorBottom + step) - bottom);
                     // Screen y grows downward, so larger values subtract to move up.
-                    var realX = img_vali - x / pixwh * _verticalScaleFactor;
+                    var realY = startY - distanceFromStart / pixwh * _verticalScaleFactor;
                     // Spacing uses the width of the unrotated label, which becomes its height once
                     // the label is turned.
-                    if (realX < lastLineY - s.ActualWidth * 3)
+                    if (realY < lastLineY - txt.ActualWidth * 3)
                     {
-                        lastLineY = realX;
+                        lastLineY = realY;
 
                         var lineLocator = new Line
                         {
@@ -82,15 +82,15 @@ namespace ViewR
                             Stroke = Brushes.Black,
                             X1 = (canvas.Width) / 1.25,
                             X2 = canvas.Width,
-                            Y1 = realX,
-                            Y2 = realX
+                            Y1 = realY,
+                            Y2 = realY
                         };
                         canvas.Children.Add(lineLocator);
 
                         TextBlock text = new()
                         {
                             HorizontalAlignment = HorizontalAlignment.Center,
-                            Text = (floorBottom + dip).ToString(CultureInfo.InvariantCulture),
+                            Text = (floorBottom + step).ToString(CultureInfo.InvariantCulture),
                             Foreground = new SolidColorBrush(Colors.Black),
                             FontSize = 16,
                             RenderTransform = new RotateTransform(-90d, .5d, .5d)
@@ -102,7 +102,7 @@ namespace ViewR
                         int offset = (int)(text.ActualWidth / 2);
                         // Labels are placed at their tick plus half their width, since the rotated
                         // text extends upward from its top.
-                        Canvas.SetTop(text, realX + offset);
+                        Canvas.SetTop(text, realY + offset);
                     }
                 }
             }
